@@ -165,7 +165,7 @@ public sealed class ManagedHttpsHandler(Action<string>? diagnostic = null) : Htt
             ValidateCertificate(trusted, host);
         }
 
-        public TlsCredentials? GetClientCredentials(CertificateRequest certificateRequest) => null;
+        public TlsCredentials? GetClientCredentials(Org.BouncyCastle.Tls.CertificateRequest certificateRequest) => null;
     }
 
     internal static void ValidateCertificate(X509Certificate2 certificate, string host)

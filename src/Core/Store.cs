@@ -34,7 +34,7 @@ public sealed partial class Store : IDisposable
     private DateTimeOffset lastVoiceSent = DateTimeOffset.MinValue;
     private DateTimeOffset nextOutboxReplay = DateTimeOffset.MinValue;
     private readonly SemaphoreSlim historyLoadGate = new(1, 1);
-    public Store() => Api = new Api(null);
+    public Store() => Api = new Api(StartupCompatibility.IsWine() ? new ManagedHttpsHandler(line => StartupLog.Write(line)) : null);
     internal Store(Api api, ECDiffieHellman identity, IHistory history, JsonObject account)
     {
         Api = api;
