@@ -17,7 +17,6 @@ using System.Windows.Media;
 using SysMedia=System.Windows.Media;
 using System.Diagnostics.CodeAnalysis;
 using ObroZo.Core;
-using CoreLanguage=ObroZo.Core.Language;
 
 namespace ObroZo;
 

@@ -11,7 +11,6 @@ using ObroZo.Media;
 using Button = System.Windows.Controls.Button;
 using MessageBox = System.Windows.MessageBox;
 using WebBrowser = Microsoft.Web.WebView2.Wpf.WebView2;
-using WebClosingEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WindowCloseRequestedEventArgs;
 using WebMessageReceivedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
 
 namespace ObroZo;
@@ -49,7 +48,7 @@ public sealed partial class MainWindow : Window
         await SendPresence();
     }
 
-    void StartRenderingCheck()
+    void ShowForRenderingCheck()
     {
         BeginAnimation(OpacityProperty, null);
         Opacity = 1;

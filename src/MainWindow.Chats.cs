@@ -41,7 +41,7 @@ public sealed partial class MainWindow
         }
     }
 
-    void UpdatePending()
+    void UpdatePendingQueue()
     {
         RenderPending();
         // Uploads are started without awaiting, so the UI does not wait on file I/O or the

@@ -12,7 +12,6 @@ using ObroZo.Media;
 using Button = System.Windows.Controls.Button;
 using MessageBox = System.Windows.MessageBox;
 using WebBrowser = Microsoft.Web.WebView2.Wpf.WebView2;
-using WebClosingEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WindowCloseRequestedEventArgs;
 using WebMessageReceivedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
 
 namespace ObroZo;
@@ -126,7 +125,7 @@ public sealed partial class MainWindow
         return group && !mine && name.Length > 0 && !name.Contains("@") ? name : null;
     }
 
-    static string CopyableText(ObroZo.Core.ChatMessage message)
+    static string CopyableTextWithExtracts(ObroZo.Core.ChatMessage message)
     {
         List<string> parts = [];
         if (!string.IsNullOrWhiteSpace(message.Text)) parts.Add(message.Text.Trim());
@@ -165,7 +164,7 @@ public sealed partial class MainWindow
             }
             menu.Items.Add(new Separator());
             var copy = new MenuItem { Header = T("Copy text"), Icon = UiKit.Icon(null, T("Copy text"), 18, 9, .5, System.Windows.HorizontalAlignment.Center) };
-            copy.Click += (_, _) => System.Windows.Clipboard.SetText(CopyableText(message));
+            copy.Click += (_, _) => System.Windows.Clipboard.SetText(CopyableTextWithExtracts(message));
             menu.Items.Add(copy);
             var mark = new MenuItem { Header = selectedMessages.Contains(message.Id) ? T("Deselect") : T("Select"), Icon = UiKit.Icon(null, T("Select message"), 18, 10, .9, System.Windows.HorizontalAlignment.Center) };
             mark.Click += (_, _) => { if (!selectedMessages.Add(message.Id)) selectedMessages.Remove(message.Id); RenderMessages(); };

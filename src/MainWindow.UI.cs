@@ -10,7 +10,6 @@ using MessageBox = System.Windows.MessageBox;
 using Slider = System.Windows.Controls.Slider;
 using TextBox = System.Windows.Controls.TextBox;
 using WebBrowser = Microsoft.Web.WebView2.Wpf.WebView2;
-using WebClosingEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WindowCloseRequestedEventArgs;
 using WebMessageReceivedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
 
 namespace ObroZo;
