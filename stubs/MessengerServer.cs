@@ -52,6 +52,7 @@ public sealed class MessengerServer : HttpMessageHandler
     /// The next <paramref name="times"/> calls to <paramref name="endpoint"/> ("messages_send", "file",
     /// "files_upload"…) fail with <paramref name="status"/>: {ok:false,error} unless a raw
     /// <paramref name="body"/> is given, with a Retry-After of <paramref name="retryAfter"/> seconds if set.
+    /// Status 0 drops the connection instead (HttpRequestException).
     /// </summary>
     public void Fail(string endpoint, int status, int times = 1, string? error = null, int retryAfter = 0, string? body = null)
     {
@@ -81,6 +82,7 @@ public sealed class MessengerServer : HttpMessageHandler
             counts[name] = counts.GetValueOrDefault(name) + 1;
             if (failures.TryGetValue(name, out var queue) && queue.TryDequeue(out var failure))
             {
+                if (failure.Status == 0) throw new HttpRequestException("The connection was reset.");
                 HttpResponseMessage failed = failure.Body != null ? new((HttpStatusCode)failure.Status) { Content = new StringContent(failure.Body, Encoding.UTF8, "text/html") }
                     : Reply(failure.Status, Error(failure.Error ?? (failure.Status == 429 ? "Too many requests" : "Service temporarily unavailable")));
                 if (failure.RetryAfter > 0) failed.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.FromSeconds(failure.RetryAfter));
