@@ -45,6 +45,7 @@ public sealed class MessengerServer : HttpMessageHandler
     readonly Dictionary<string, Queue<Failure>> failures = [];
     readonly Dictionary<string, int> counts = [];
     int changes;
+    static readonly HashSet<string> Reads = ["me", "conversations_list", "conversation_members", "messages_list", "users", "users_search", "my_media", "devices_list", "common_search", "calls", "file"];
     /// <summary>The largest page messages_list hands out, whatever limit the client asks for.</summary>
     public int PageLimit { get; set; } = 200;
 
@@ -95,6 +96,7 @@ public sealed class MessengerServer : HttpMessageHandler
                 if (type.StartsWith("multipart/form-data", StringComparison.Ordinal)) form = Multipart(raw, type);
                 else if (raw.Length > 0) body = (Parse(raw) as JsonObject) ?? throw new Refusal(400, "Expected a JSON object");
                 Request r = new(body, query, form, token, device, request.Method == HttpMethod.Post);
+                Require(r.Post || Reads.Contains(name), 405, "Use POST for " + name);
                 if (name == "file") return Download(r);
                 JsonObject reply = name switch
                 {
