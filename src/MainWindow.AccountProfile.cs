@@ -26,7 +26,7 @@ public sealed partial class MainWindow
         {
             panel.Children.Add(new TextBlock
             {
-                Text = Json.String(store.User, "name") + "\n@" + Json.String(store.User, "uname"),
+                Text = Json.String(store.User, "display_name") + "\n@" + Json.String(store.User, "username"),
                 TextWrapping = TextWrapping.Wrap,
                 TextAlignment = TextAlignment.Center,
                 Foreground = new SolidColorBrush(WpfColors.Gray),
@@ -38,8 +38,8 @@ public sealed partial class MainWindow
             edit.Click += (_, _) => ShowSettings("Account");
             panel.Children.Add(edit);
         }
-        // The Add Account button and session list are hidden when one session or fewer is stored.
-        if (store.Sessions.Count <= 1) return panel;
+        // Add Account shows once an account is signed in, and the session list once two are stored.
+        if (store.User == null) return panel;
         var add = Button(T("Add Account"));
         add.MaxHeight = 35;
         add.Click += (_, _) =>
@@ -48,6 +48,7 @@ public sealed partial class MainWindow
             ShowLogin();
         };
         panel.Children.Add(add);
+        if (store.Sessions.Count <= 1) return panel;
         foreach (AccountSession session in store.Sessions)
         {
             var row = new Button
@@ -76,7 +77,7 @@ public sealed partial class MainWindow
             if (line.Children.Count == 0)
                 line.Children.Add(new TextBlock
                 {
-                    Text = (Json.String(session.User, "name", Json.String(session.User, "uname")) is { Length: > 0 } label ? label : "P")[..1].ToUpperInvariant(),
+                    Text = (Json.String(session.User, "display_name", Json.String(session.User, "username")) is { Length: > 0 } label ? label : "P")[..1].ToUpperInvariant(),
                     Width = 30,
                     Height = 30,
                     TextAlignment = TextAlignment.Center,
@@ -86,8 +87,8 @@ public sealed partial class MainWindow
                 });
             
             var details = new StackPanel();
-            details.Children.Add(new TextBlock { Text = Json.String(session.User, "name"), FontWeight = FontWeights.SemiBold });
-            details.Children.Add(new TextBlock { Text = "@" + Json.String(session.User, "uname"), Foreground = System.Windows.Media.Brushes.Gray, FontSize = 12 });
+            details.Children.Add(new TextBlock { Text = Json.String(session.User, "display_name"), FontWeight = FontWeights.SemiBold });
+            details.Children.Add(new TextBlock { Text = "@" + Json.String(session.User, "username"), Foreground = System.Windows.Media.Brushes.Gray, FontSize = 12 });
             line.Children.Add(details);
             row.Click += (_, _) =>
             {

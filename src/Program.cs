@@ -333,16 +333,16 @@ public sealed partial class MainWindow : Window
             Text = T("Sign out"), Foreground = Brushes.Red, FontSize = 15,
             Margin = new Thickness(12, 16, 12, 11), Cursor = Cursors.Hand
         };
-        // After logout the tray icon is disposed and this window closed before the sign-in window
-        // opens.
+        // After logout the desktop state of the session is reset and this window shows the
+        // sign-in page.
         signOut.MouseLeftButtonUp += async (_, _) =>
         {
             if (MessageBox.Show(this, T("Sign out"), "RalroTra", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                 return;
             await store.Logout();
-            tray?.Dispose();
-            Close();
-            new AuthWindow(store).Show();
+            ResetDesktop();
+            attachmentImages.Clear(); page = "Chats";
+            ShowLogin();
         };
         Dock(menu, signOut, System.Windows.Controls.Dock.Bottom);
         menu.Children.Add(Scroll(list));
@@ -540,6 +540,7 @@ public sealed partial class MainWindow : Window
                 save.HorizontalAlignment = HorizontalAlignment.Stretch;
                 save.Margin = new Thickness(0, 8, 0, 0);
                 detail.Children.Add(save);
+                detail.Children.Add(AccountActions(userName, Json.Text(store.User, "avatar_url"), Json.Text(store.User, "username"), muted));
                 break;
             }
         }
