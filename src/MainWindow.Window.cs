@@ -20,7 +20,7 @@ public sealed partial class MainWindow
     /// The mode of the login page last shown; the page itself works from its parameter.
     /// </summary>
     bool register;
-    Preferences preferences;
+    readonly Preferences preferences;
     readonly AttachmentImages attachmentImages;
 
     // The window's own layout: the status line and the optional voice player dock at the bottom of
