@@ -398,7 +398,7 @@ public sealed partial class Store : IDisposable
             }
         }
         catch (Exception caught) when (caught is System.Security.Cryptography.CryptographicException or FormatException or ArgumentException or JsonException or IOException) { text = "This message cannot be decrypted on this device."; locked = true; }
-        return new ChatMessage(Json.Number(row, "id"), Json.Number(row, "sender_id"), text, Json.Text(row, "created_at"), locked, attachments);
+        return new ChatMessage(Json.Number(row, "id"), Json.Number(row, "sender_id"), text, Json.Text(row, "created_at"), locked, attachments) { Data = row };
     }).ToList();
     public async Task Send(string draft, Action accepted, string? location = null, bool preserveDraft = false, int? targetConversation = null, IReadOnlyList<JsonObject>? attachedFiles = null)
     {
