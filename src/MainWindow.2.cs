@@ -337,8 +337,8 @@ public sealed partial class MainWindow : Window
                     var card = new System.Windows.Controls.Border { Width = 220, Height = 160, CornerRadius = new CornerRadius(12), ClipToBounds = true, Background = new SolidColorBrush(Color.FromArgb(18, 100, 130, 160)), Cursor = System.Windows.Input.Cursors.Hand, Child = previewGrid };
                     // Handled stops the click from reaching the message border, whose handler
                     // would otherwise toggle the selection. The image is marked as viewed only
-                    // after a download that returned a path and only if the attachment has an id.
-                    card.MouseLeftButtonUp += async (_, args) => { args.Handled = true; if (await store.DownloadAttachment(file) is { Length: > 0 } path && Json.NullableNumber(file, "id") is { } attachment) { PreviewReceivedImage(path); await store.MarkAttachmentViewed(attachment); } };
+                    // after it was opened and only if the attachment has an id.
+                    card.MouseLeftButtonUp += async (_, args) => { await OpenPhoto(file, photo, args); if (Json.NullableNumber(file, "id") is { } attachment) await store.MarkAttachmentViewed(attachment); };
                     content.Children.Add(card);
                 }
                 else
@@ -378,7 +378,7 @@ public sealed partial class MainWindow : Window
                 delete.Click += (_, _) => _ = RequestDeleteMessages(new[] { m.Id });
                 menu.Items.Add(delete);
             }
-            border.ContextMenu = menu;
+            border.ContextMenu = MessageMenu(m);
             border.MouseLeftButtonUp += (_, _) => { if (!selectedMessages.Add(m.Id)) selectedMessages.Remove(m.Id); RenderMessages(); };
             border.Margin = new Thickness(0, 0, 0, 18);
             messageList.Children.Add(border);

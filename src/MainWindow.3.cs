@@ -108,7 +108,7 @@ var name=ChatTitle();
 bool group=Json.Text(store.Conversations.FirstOrDefault(item=>Json.Number(item,"id")==store.Selected),"type")=="group";
 var avatar=new Avatar(name,Json.Text(store.Conversations.FirstOrDefault(item=>Json.Number(item,"id")==store.Selected),"avatar_url"),accent,96)
 {Cursor=Cursors.Hand};
-if(group)avatar.MouseLeftButtonUp+=async(_,_)=>await PickConversationAvatar();
+if(group)avatar.MouseLeftButtonUp+=async(_,_)=>await Run(ChangeConversationAvatar);
 panel.Children.Add(avatar);
 panel.Children.Add(Text(name,22,true));
 // Groups list every member, including the signed-in user. Direct chats leave the user out.
@@ -201,7 +201,7 @@ var dismissed=false;
 var clock=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(200)};
 // The timer shows whole elapsed seconds, so 65.7 seconds reads 01:05.
 clock.Tick+=(_,_)=>state.Text=$"{TimeSpan.FromSeconds(Math.Floor(recorder.Result().Seconds)):mm\\:ss}";
-var start=Button("Record",async()=>{await recorder.Start();state.Text=T("Recording... Stop to send.");clock.Start();},false);
+var start=Button("Record",async()=>{recorder.Start();state.Text=T("Recording... Stop to send.");clock.Start();},false);
 // The button is disabled on click, so a second press cannot start the recorder twice.
 start.Click+=(_,_)=>start.IsEnabled=false;
 panel.Children.Add(start);

@@ -99,7 +99,7 @@ public sealed class Preferences
 }
 
 /// <summary>OpenStreetMap renderer.</summary>
-public sealed class MapView : FrameworkElement
+public sealed partial class MapView : FrameworkElement
 {
     public event Action? PositionChanged;
     public event Action<string>? LoadFailed;

@@ -22,8 +22,7 @@ public sealed partial class MainWindow
         {
             try
             {
-                await store.SendSelected(composer.Text);
-                composer.Clear();
+                await Send();
             }
             finally { UpdatePending(); RenderMessages(); }
         });

@@ -34,7 +34,7 @@ public sealed partial class MainWindow
         bool stickerOnly = string.IsNullOrWhiteSpace(plainText);
         foreach (JsonNode? file in Json.Array(message.Data, "files"))
         {
-            stickerOnly &= Json.String(file, "mime_type").StartsWith("image/", StringComparison.OrdinalIgnoreCase) && MessageText.Extract(message.Data, file).Length == 0;
+            stickerOnly &= Json.String(file, "mime_type").StartsWith("image/", StringComparison.OrdinalIgnoreCase) && ObroZo.Media.MessageText.Extract(message.Data, file).Length == 0;
             AttachmentMedia.Render(stack, file, new Thickness(0, 0, 0, 6), mine ? System.Windows.Media.Brushes.White : FindResource("Brand") as System.Windows.Media.Brush);
         }
         if (stickerOnly)
@@ -131,7 +131,7 @@ public sealed partial class MainWindow
         if (!string.IsNullOrWhiteSpace(message.Text)) parts.Add(message.Text.Trim());
         foreach (JsonNode? file in Json.Array(message.Data, "files"))
         {
-            string text = MessageText.Extract(message.Data, file);
+            string text = ObroZo.Media.MessageText.Extract(message.Data, file);
             if (text.Length > 0) parts.Add(text);
         }
         return string.Join(Environment.NewLine, parts);

@@ -26,7 +26,7 @@ public sealed partial class MainWindow
                 // is ignored.
                 var code = symbol.EnumerateRunes().FirstOrDefault().Value.ToString("X");
                 var slot = new Border { Width = 40, Height = 40, BorderThickness = new Thickness(0),
-                    Background = Brushes.Transparent, Cursor = Cursors.Hand };
+                    Background = Brushes.Transparent, Cursor = Cursors.Hand, Child = new TextBlock { Text = symbol, FontFamily = new FontFamily("Segoe UI Emoji"), FontSize = 22, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
                 slot.MouseLeftButtonUp += (_, args) => { args.Handled = true;
                     // The emoji replaces the current selection and the caret moves past it.
                     try { var at = composer.SelectionStart; composer.SelectedText = symbol; composer.CaretIndex = at + symbol.Length; composer.Focus(); }

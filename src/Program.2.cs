@@ -47,7 +47,7 @@ static void Run(string[] args,bool diagnostic){bool wine=StartupCompatibility.Is
 /// Records 16-bit mono PCM at 44100 Hz through winmm, with event notification and four 8820-byte
 /// buffers. Each buffer is 0.1 s: 44100 × 2 bytes × 0.1. One instance records only once.
 /// </summary>
-public sealed class VoiceRecorder:IDisposable{
+public sealed partial class VoiceRecorder:IDisposable{
     /// <summary>
     /// Pack=2 matches the native WAVEFORMATEX layout that waveInOpen reads.
     /// </summary>

@@ -216,6 +216,7 @@ public sealed partial class MainWindow : Window
             }
             tabs.Items.Add(new TabItem { Header = section, Content = Scroll(wrap) });
         }
+        var all = new WrapPanel(); _ = FillEmojis(all); tabs.Items.Add(new TabItem { Header = T("All"), Content = Scroll(all) });
         Dialog("Emoji", tabs, 460, 360).Show();
     }
 
