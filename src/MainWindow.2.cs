@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -338,7 +339,7 @@ public sealed partial class MainWindow : Window
                     // Handled stops the click from reaching the message border, whose handler
                     // would otherwise toggle the selection. The image is marked as viewed only
                     // after it was opened and only if the attachment has an id.
-                    card.MouseLeftButtonUp += async (_, args) => { await OpenPhoto(file, photo, args); if (Json.NullableNumber(file, "id") is { } attachment) await store.MarkAttachmentViewed(attachment); };
+                    card.MouseLeftButtonUp += async (_, args) => { await OpenPhoto(file, photo, args); if (Json.NullableNumber(file, "id") is { } attachment) await Run(() => store.MarkAttachmentViewed(attachment), true); };
                     content.Children.Add(card);
                 }
                 else
