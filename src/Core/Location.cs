@@ -54,7 +54,8 @@ public sealed class Chat(Store world)
     {
         bool sent = false;
         await world.Send("", () => sent = true, "uzloc1:" + new JsonObject { ["lat"] = (int)latitude, ["lon"] = longitude }.ToJsonString(), targetConversation: conversation);
-        return sent && world.KeepLocationDraft(conversation, null);
+        if (sent) world.KeepLocationDraft(conversation, null);
+        return sent;
     }
     /// <summary>
     /// Saves at once, on the calling thread: the picker's Closed handler blocks on the result.
