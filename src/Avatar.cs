@@ -12,7 +12,7 @@ using ObroZo.Core;
 namespace ObroZo;
 
 /// <summary>Displays a bounded account avatar, falling back to its initial on any failure.</summary>
-public sealed class Avatar : Border
+public sealed partial class Avatar : Border
 {
     /// <summary>
     /// Redirects are off so a response from the service host cannot send the request elsewhere;

@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window
             bool image = Json.Text(file, "mime_type").StartsWith("image/", StringComparison.Ordinal)
                 || lowerName.Contains(".jpg") || lowerName.Contains(".png") || lowerName.Contains(".gif") || lowerName.Contains(".webp");
             Border tile = new() { Margin = new(3), CornerRadius = new(12), Background = new SolidColorBrush(Color.FromArgb(10, 0, 0, 0)), Cursor = Cursors.Hand, ClipToBounds = true };
-            if (image && Json.Text(file, "key").Length > 0) tile.Child = new InlineImage(() => store.Api.DownloadImage(Json.Text(file, "key")), "", Json.Name(file));
+            if (image && Json.Text(file, "key").Length > 0) tile.Child = new InlineImage(() => LoadAttachmentImage(file), "", Json.Name(file));
             else tile.Child = Glyph(voice ? "mic" : "photo", voice ? accent : muted, 28);
             tile.MouseLeftButtonUp += async (_, _) =>
             {

@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
             line.Cursor = Cursors.Hand;
             line.MouseLeftButtonUp += async(_,_) => await Run(async() =>
             {
-                await store.Choose(Core.Json.Number(match.Conversation,"id"));
+                await store.Choose(match.Conversation);
                 page = "Chats";
                 ShowWorkspace();
                 // Deferred through the dispatcher so the chosen conversation's messages are laid

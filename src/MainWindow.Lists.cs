@@ -14,10 +14,10 @@ public sealed partial class MainWindow
     List<JsonObject> VisibleConversations()
     {
         if (page != "Groups") return store.Conversations;
-        var ids = new HashSet<long>(store.My("is_admin").Select(row => Json.Number(row, "conversation_id")));
+        var ids = new HashSet<int>(store.My("is_admin").Select(row => Json.Number(row, "conversation_id")));
         // admin_changed events for this user apply in message order, so the latest change for a
         // conversation wins.
-        foreach (var message in store.Messages())
+        foreach (var message in store.Events())
             if (message.Type == "admin_changed" && Json.Number(message.Payload, "user_id") == Json.Number(store.User, "id")
                 && int.TryParse(Json.Text(message.Payload, "is_admin"), out var admin))
                 { if (admin == 1) ids.Add(Json.Number(message.Payload, "conversation_id")); else ids.Remove(Json.Number(message.Payload, "conversation_id")); }

@@ -22,6 +22,6 @@ public sealed partial class MainWindow
         button.Margin = new Thickness(0, 0, 0, 8);
         button.Cursor = System.Windows.Input.Cursors.Hand;
         button.Click += (_, _) => action();
-        content.Children.Add(button);
+        (content.Content as Panel)?.Children.Add(button);
     }
 }

@@ -124,10 +124,10 @@ public sealed partial class MainWindow : Window
         switch (page)
         {
             case "Chats": ShowChats(); break;
-            case "Contacts": ShowContacts(); break;
+            case "Contacts": ShowPeople(); break;
             case "Calls": await ShowCalls(); break;
             case "Shared media": await ShowMedia(); break;
-            case "Search": ShowSearch(); break;
+            case "Search": ShowSearchPage(); break;
             // Any unrecognized page name falls through to settings.
             default: ShowSettings(); break;
         }

@@ -512,7 +512,7 @@ public sealed partial class MainWindow : Window
                         var profile = await store.Upload("avatar", dialog.FileName);
                         // The returned profile is cached so the rebuilt page shows the new avatar.
                         await store.Cache.PutUser(profile);
-                        ShowSettings();
+                        Avatar.ClearCache(); ShowSettings();
                     }
                     catch (Exception error) { MessageBox.Show(this, error.Message); }
                 });

@@ -308,6 +308,8 @@ public sealed class MessengerServer : HttpMessageHandler
             ["last_message_id"] = messages.LastOrDefault(m => m.Conversation == c.Id && m.Deleted == 0)?.Id ?? 0,
         };
         if (peer != null) row["peer_id"] = peer.Id;
+        // The identity a contact link names: the peer's for a direct chat, the group's own otherwise.
+        row["identity_id"] = peer?.Username ?? "chat-" + c.Id;
         return row;
     }
 

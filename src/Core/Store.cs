@@ -614,13 +614,14 @@ public sealed partial class Store : IDisposable
         JsonObject response = await Api.Call("profile_update", new JsonObject { ["display_name"] = name, ["username"] = username, ["bio"] = bio });
         User = response["user"] as JsonObject ?? throw new IOException("Invalid profile response");
     }
-    public async Task ChangeAvatar(string path)
+    public async Task<string> ChangeAvatar(string path)
     {
         string extension = Path.GetExtension(path).ToLowerInvariant();
         string mime = extension switch { ".jpg" or ".jpeg" => "image/jpeg", ".png" => "image/png", ".gif" => "image/gif", _ => throw new IOException("Choose a PNG, JPEG or GIF image") };
         if (new FileInfo(path).Length > 8L * 1024 * 1024) throw new IOException("Avatar exceeds the 8 MB limit");
         JsonObject uploaded = await Api.Upload(await File.ReadAllBytesAsync(path), Path.GetFileName(path), 0, true, mime);
         if (User != null) User["avatar_url"] = Json.Text(uploaded, "avatar_url");
+        return Json.Text(uploaded, "avatar_url");
     }
     public async Task<string> ChangeConversationAvatar(string path, int conversation)
     {
