@@ -55,11 +55,10 @@ public sealed partial class Store
         foreach (OutboxEntry entry in OutgoingQueue().Where(entry => entry.ClientId == clientId && entry.MessageId > 0)) ForgetOutgoingConfirmation(entry);
     }
     /// <summary>
-    /// Uploads a profile photo and returns the signed-in user with its new avatar_url.
+    /// Uploads a profile photo (kind "avatar") and returns the signed-in user with its new avatar_url.
     /// </summary>
     public async Task<JsonObject?> Upload(string kind, string path)
     {
-        if (kind != "avatar") throw new ArgumentException("Unknown upload kind");
         await ChangeAvatar(path);
         return User;
     }
