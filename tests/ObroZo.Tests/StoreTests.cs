@@ -94,6 +94,20 @@ public sealed class StoreTests
     }
 
     [Fact]
+    public async Task EditedMessageShowsTheNewTextOnBothSides()
+    {
+        var (a, b, _) = await Pair();
+        await a.Send("see you at 5", () => { });
+        await a.Send("bring the map", () => { });
+        await b.LoadMessages();
+        await a.Edit(a.Messages[0], "see you at 6");
+        Assert.Equal(["see you at 6", "bring the map"], a.Messages.Select(m => m.Text));
+        await b.LoadMessages();
+        Assert.Equal(["see you at 6", "bring the map"], b.Messages.Select(m => m.Text));
+        Assert.True(Json.Bool(b.Messages[0].Data, "edited"));
+    }
+
+    [Fact]
     public async Task AttachmentIsDownloadedAndDecryptedByTheOtherSideOnlyUpToEightFiles()
     {
         var (a, b, conversation) = await Pair();
