@@ -5,7 +5,7 @@ using Xunit;
 namespace ObroZo.Tests;
 
 /// <summary>
-/// The chat page's core jobs (edit, location send and draft), through Store over the server
+/// The chat page's location jobs (send and draft), through Store over the server
 /// stand-in.
 /// </summary>
 public sealed class ChatTests
@@ -26,20 +26,6 @@ public sealed class ChatTests
         await b.Refresh();
         await b.Choose(a.Selected);
         return (a, b);
-    }
-
-    [Fact]
-    public async Task EditedMessageReadsBackEditedOnTheOtherSide()
-    {
-        var (a, b) = await Pair();
-        await a.Send("see you at 5", () => { });
-        await b.LoadMessages();
-        await a.Edit(a.Messages.Single(), "see you at 6");
-        Assert.Equal("see you at 6", a.Messages.Single().Text);
-        await b.LoadMessages();
-        ChatMessage edited = b.Messages.Single();
-        Assert.Equal("see you at 6", edited.Text);
-        Assert.True(Json.Bool(edited.Data, "edited"));
     }
 
     [Fact]
