@@ -33,10 +33,11 @@ public sealed partial class MainWindow
         var rows = mode == "Chats" || mode == "Drafts" ? store.Conversations : VisibleConversations();
         var query = new TextBox { Margin = new Thickness(0) };
         PlaceholderText(query, mode == "Contacts" ? "Nickname" : mode == "Drafts" ? "Draft" : "Conversation");
+        var keep = list.Children.Count + 1;
         list.Children.Add(Input(query));
         async Task FillRows()
         {
-            list.Children.Clear();
+            list.Children.RemoveRange(keep, list.Children.Count - keep);
             var needle = query.Text.Trim();
             var matches = mode != "Contacts" ? new List<JsonObject>() :
                 Json.Rows(await store.Api.Call("locator_search", new JsonObject { ["locator"] = "ralrotra://users", ["query"] = needle, ["limit"] = 1000 })).FirstOrDefault() is { } found ? new List<JsonObject> { found } : new List<JsonObject>();
@@ -47,7 +48,7 @@ public sealed partial class MainWindow
             if (identityMatch is not null && (existing is null || Json.Number(existing, "contact_added") == 0))
                 await FillDirected(list, "Send invitation to", new List<JsonObject> { identityMatch }, async person => {
                     var result = await store.Api.Call("contact_directed_send", new JsonObject { ["identity_id"] = Json.Text(person, "identity_id") });
-                    if (Json.Flag(result, "existing")) SelectConversation(Json.Number(existing, "conversation_id")); else ShowWorkspace();
+                    if (Json.Flag(result, "existing")) SelectConversation(Json.Number(result, "conversation_id")); else ShowWorkspace();
                 });
             // An empty needle matches every row, so a blank query lists all conversations.
             var labels = rows.Where(row => Json.Name(row).Contains(needle, StringComparison.CurrentCultureIgnoreCase)).ToList();

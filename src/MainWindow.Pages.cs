@@ -21,7 +21,7 @@ public sealed partial class MainWindow
         Dock(shell, searchHost, System.Windows.Controls.Dock.Top);
         StackPanel rows = new();
         WrapPanel modes = new() { Margin = new(0, 0, 0, 12) };
-        foreach (string mode in new[] { "Contacts", "Users", "Groups", "Devices", "Drafts", "Chats" })
+        foreach (string mode in new[] { "Contacts", "Users", "Groups", "Drafts", "Chats" })
         {
             // FillLists appends to the list, so the results of the search or another mode are
             // cleared first.

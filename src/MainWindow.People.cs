@@ -63,6 +63,10 @@ public sealed partial class MainWindow
         void Sync() => ghost.Visibility = box.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         box.TextChanged += (_, _) => Sync();
         Sync();
+        // The hint sits under the box in one cell; Input frames this cell in place of the bare box.
+        var cell = new Grid();
+        cell.Children.Add(ghost);
+        cell.Children.Add(box);
     }
 
     async Task FillLocators(string mode, StackPanel list)
@@ -77,12 +81,12 @@ public sealed partial class MainWindow
                 person => Start("ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id"))));
         var query = new TextBox { Margin = new Thickness(0) };
         PlaceholderText(query, mode == "Devices" ? "Sender nickname" : mode == "Groups" ? "Group nickname" : "Nickname");
+        var keep = list.Children.Count + 1;
         list.Children.Add(Input(query));
         async Task Render()
         {
-            // Each keystroke clears the whole list, so the query box itself is removed by the
-            // first typing.
-            list.Children.Clear();
+            // Each keystroke replaces the rows below the query box; the box keeps its text and focus.
+            list.Children.RemoveRange(keep, list.Children.Count - keep);
             var match = Json.Rows(await store.Api.Call("locator_search", new JsonObject { ["locator"] = uri, ["query"] = query.Text.Trim(), ["limit"] = 200 })).FirstOrDefault();
             if (match is null) list.Children.Add(Note("No matching people were found."));
             else await FillDirected(list, "Send location to", new List<JsonObject> { match }, person => Start("ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id"))));

@@ -296,7 +296,7 @@ public sealed partial class MainWindow
         box.Foreground = ink;
         box.CaretBrush = ink;
         box.Padding = new Thickness(6);
-        return Framed(box);
+        return Framed(box.Parent as FrameworkElement ?? box);
     }
 
     Brush Tint() => BrushOf(isDark ? Color.FromArgb(56, 10, 132, 255) : Color.FromArgb(30, 10, 132, 255));

@@ -490,7 +490,7 @@ public sealed class MessengerServer : HttpMessageHandler
         List<Conversation> directs = [.. conversations.Where(c => c.Type == "direct" && c.Members.Contains(me.Id))];
         JsonArray items = locator switch
         {
-            "ralrotra://users" => new([.. users.Where(u => q.Length == 0 ? directs.Any(c => c.Members.Contains(u.Id)) : u.Username.Equals(q.TrimStart('@'), StringComparison.OrdinalIgnoreCase)).Take(limit).Select(u => (JsonNode)Public(u))]),
+            "ralrotra://users" => new([.. users.Where(u => u.Id != me.Id && (q.Length == 0 ? directs.Any(c => c.Members.Contains(u.Id)) : u.Username.Equals(q.TrimStart('@'), StringComparison.OrdinalIgnoreCase))).Take(limit).Select(u => (JsonNode)Public(u))]),
             "ralrotra://chats" => new([.. conversations.Where(c => c.Type == "group" && c.Members.Contains(me.Id) && c.Title.Contains(q, StringComparison.OrdinalIgnoreCase)).Take(limit).Select(c => (JsonNode)Row(c, me))]),
             _ => throw new Refusal(400, "Unknown locator"),
         };

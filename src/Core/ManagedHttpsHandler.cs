@@ -31,7 +31,7 @@ public sealed class ManagedHttpsHandler(Action<string>? diagnostic = null) : Htt
             throw new IOException("Untrusted request URL");
         var body = request.Content is null
             ? []
-            : await request.Content.ReadAsByteArrayAsync(cancellation);
+            : await request.Content.ReadAsByteArrayAsync(cancellation).ConfigureAwait(false);
         diagnostic?.Invoke("connect-start");
         using var tcp = await Connect(uri.Host, uri.Port, cancellation).ConfigureAwait(false);
         // Disposing the socket on cancellation unblocks the synchronous TLS handshake and any
@@ -61,12 +61,12 @@ public sealed class ManagedHttpsHandler(Action<string>? diagnostic = null) : Htt
         // Content-Length is always sent, even as 0, because the whole body is buffered up front.
         head.Append("Content-Length: ").Append(body.Length).Append("\r\n\r\n");
         var requestBytes = Encoding.ASCII.GetBytes(head.ToString());
-        await clear.WriteAsync(requestBytes, cancellation);
+        await clear.WriteAsync(requestBytes, cancellation).ConfigureAwait(false);
         if (body.Length > 0)
-            await clear.WriteAsync(body, cancellation);
-        await clear.FlushAsync(cancellation);
+            await clear.WriteAsync(body, cancellation).ConfigureAwait(false);
+        await clear.FlushAsync(cancellation).ConfigureAwait(false);
         diagnostic?.Invoke("request-sent");
-        var response = await HttpResponseReader.Read(clear, request, cancellation);
+        var response = await HttpResponseReader.Read(clear, request, cancellation).ConfigureAwait(false);
         diagnostic?.Invoke("response-received");
         return response;
     }
@@ -75,7 +75,7 @@ public sealed class ManagedHttpsHandler(Action<string>? diagnostic = null) : Htt
     private static async Task<TcpClient> Connect(string host, int port, CancellationToken cancellation)
     {
         // IPv4 addresses are tried first; the stable sort keeps DNS order within each family.
-        var addresses = (await Dns.GetHostAddressesAsync(host, cancellation))
+        var addresses = (await Dns.GetHostAddressesAsync(host, cancellation).ConfigureAwait(false))
             .OrderBy(address => address.AddressFamily == AddressFamily.InterNetwork ? 0 : 1)
             .ToArray();
         if (addresses.Length == 0)
@@ -123,7 +123,7 @@ public sealed class ManagedHttpsHandler(Action<string>? diagnostic = null) : Htt
                 }
             });
         }
-        var connected = await winner.Task;
+        var connected = await winner.Task.ConfigureAwait(false);
         // Sockets still connecting or still in the list are closed here; the lock guards against
         // attempts adding to the list at the same time.
         lock (opened)

@@ -36,7 +36,10 @@ public static class Vault
     }
     public static void Write(string name, byte[] data) =>
         AtomicWrite(PathOf(name), OperatingSystem.IsWindows() ? ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser) : data);
-    public static void Remove(string name) => File.Delete(PathOf(name));
+    /// <summary>
+    /// Removing a name that was never written does nothing.
+    /// </summary>
+    public static void Remove(string name) { if (File.Exists(PathOf(name))) File.Delete(PathOf(name)); }
     /// <summary>
     /// The P-256 identity stored under the name, made and stored the first time it is asked for.
     /// </summary>

@@ -32,7 +32,10 @@ public sealed class ChatTests
     public async Task LocationSentThroughChatReadsBackAsLocationText()
     {
         var (a, b) = await Pair();
-        Assert.True(await a.Send(world => new Chat(world).SendLocation(a.Selected, Guid.NewGuid().ToString(), 41, 69)));
+        int chat = a.Selected;
+        // The location goes to the chat it was given, not to the one selected now.
+        await a.CreateConversation([Json.Number(b.User, "id")], "Other", true);
+        await a.Send(world => new Chat(world).SendLocation(chat, Guid.NewGuid().ToString(), 41, 69));
         await b.LoadMessages();
         Assert.Equal("uzloc1:{\"lat\":41,\"lon\":69}", b.Messages.Single().Text);
     }

@@ -38,7 +38,10 @@ public sealed class SessionTests
         store.SwitchSession(ada);
         Assert.Equal(ada, Id(store.User));
         await store.Refresh();
-        Assert.Single(store.Conversations);
+        int direct = Json.Number(Assert.Single(store.Conversations), "id");
+        // The switched account sends with its own device, and the other account reads it.
+        await store.Choose(direct);
+        await store.Send("hello Bob", () => { });
         Assert.Equal(ada, Id((await store.Api.Call("me"))["user"] as JsonObject));
         Assert.Equal([ada, bob], store.Sessions.Select(session => Id(session.User)));
 
@@ -48,6 +51,8 @@ public sealed class SessionTests
         Assert.Equal([bob], store.Sessions.Select(session => Id(session.User)));
         store.SwitchSession(bob);
         Assert.Equal(bob, Id(store.User));
+        await store.Choose(direct);
+        Assert.Equal("hello Bob", Assert.Single(store.Messages).Text);
         Store restarted = new(new Api(server));
         await restarted.Restore();
         Assert.Equal(bob, Id(restarted.User));
@@ -71,7 +76,9 @@ public sealed class SessionTests
         await ada.Request("POST", $"/api/messenger/conversations/{ada.Selected}/messages", new { content = "plain" });
         Assert.Equal(0, server.Count("messages_send"));
 
+        // Messages unread at sign-in are not new: the first update only takes the snapshot.
         ConversationActivity activity = new();
+        await ada.Send("before", () => { });
         await bob.Refresh();
         Assert.Empty(activity.Update(bob.Conversations));
         await ada.Send("hello", () => { });

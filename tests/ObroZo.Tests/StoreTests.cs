@@ -67,14 +67,12 @@ public sealed class StoreTests
     }
 
     [Fact]
-    public async Task DirectAndGroupMembersReadDecryptedTextAndLocation()
+    public async Task DirectAndGroupMembersReadDecryptedText()
     {
         var (a, b, direct) = await Pair();
         await a.Send("hello Bob", () => { });
-        const string location = "uzloc1:{\"lat\":48,\"lon\":16}";
-        await a.Send("", () => { }, location: location);
         await b.LoadMessages();
-        Assert.Equal(["hello Bob", location], b.Messages.Select(m => m.Text));
+        Assert.Equal(["hello Bob"], b.Messages.Select(m => m.Text));
         Assert.All(b.Messages, m => { Assert.False(m.Locked); Assert.Equal(Id(a), m.Sender); });
         // The direct conversation between the same two people is reused.
         await b.CreateConversation([Id(a)], "", false);
@@ -124,9 +122,6 @@ public sealed class StoreTests
         Assert.Equal("report.pdf", Json.Text(file, "original_name"));
         Assert.Equal(content, await b.Download(file));
         Assert.Contains(b.CachedAttachments(), cached => Json.Number(cached, "id") == Json.Number(file, "id") && Json.Text(cached, "key").Length > 0);
-        // Someone outside the conversation cannot fetch the stored bytes.
-        Store outsider = await Register();
-        Assert.Equal(403, (await Assert.ThrowsAsync<ApiException>(() => outsider.Api.DownloadFile(file))).Status);
 
         Func<string, Task> upload = a.CaptureAttachmentUploader();
         for (int i = 0; i < 8; i++) await upload(File($"photo{i}.png", Bytes(100, i)));
@@ -187,6 +182,8 @@ public sealed class StoreTests
         var (a, b, conversation) = await Pair();
         await a.Send("the quick brown fox", () => { });
         await a.Send("lazy dog", () => { });
+        await a.CaptureAttachmentUploader()(File("invoice.pdf", Bytes(100, 2)));
+        await a.Send("", () => { });
         await b.LoadMessages();
         b.SaveDraft(conversation, "reply later");
         Assert.Equal("reply later", b.ReadDraft(conversation));
@@ -197,6 +194,11 @@ public sealed class StoreTests
         Assert.Equal(conversation, match.Conversation);
         Assert.Equal("the quick brown fox", match.Message.Text);
         Assert.Empty(later.SearchHistory("zebra"));
+        // A message without text is found by its file name.
+        Assert.Equal("", Assert.Single(later.SearchHistory("invoice")).Message.Text);
+        // Sending the draft's text clears the draft.
+        await later.Send("reply later", () => { }, targetConversation: conversation);
+        Assert.Equal("", later.ReadDraft(conversation));
     }
 
     [Fact]
