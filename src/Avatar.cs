@@ -24,9 +24,8 @@ public sealed partial class Avatar : Border
     public Avatar(string name, string path, Brush accent, double size = 42)
     {
         Width = size; Height = size; Margin = new Thickness(0); CornerRadius = new CornerRadius(size * 0.35); Background = new SolidColorBrush(Color.FromArgb(31, 10, 132, 255)); VerticalAlignment = VerticalAlignment.Center;
-        // An empty name shows no letter; a name of only spaces throws here, since trimming leaves
-        // nothing to index.
-        Child = new TextBlock { Text = name.Length == 0 ? "" : char.ToUpperInvariant(name.Trim()[0]).ToString(), FontSize = size * .4, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(10, 132, 255)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        // An empty name, or one of only spaces, shows no letter.
+        Child = new TextBlock { Text = name.Trim().Length == 0 ? "" : char.ToUpperInvariant(name.Trim()[0]).ToString(), FontSize = size * .4, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(10, 132, 255)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         // Only https paths on the service's own host and default port, without user info, are
         // fetched; anything else keeps the initial.
         if (!Uri.TryCreate(Api.Origin, path, out var uri) || path.Length == 0 || uri.Scheme != "https" || uri.Host != Api.Origin.Host || !uri.IsDefaultPort || uri.UserInfo.Length > 0)

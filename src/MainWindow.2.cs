@@ -307,7 +307,7 @@ public sealed partial class MainWindow : Window
                     };
                     // Invariant formatting keeps a dot as the decimal separator whatever the
                     // user's culture.
-                    location.MouseLeftButtonUp += (_, _) => Process.Start(new ProcessStartInfo(FormattableString.Invariant($"https://www.openstreetmap.org/?mlat={latitude}&mlon={longitude}#map=16/{latitude}/{longitude}")) { UseShellExecute = true });
+                    location.MouseLeftButtonUp += (_, args) => { args.Handled = true; Process.Start(new ProcessStartInfo(FormattableString.Invariant($"https://www.openstreetmap.org/?mlat={latitude}&mlon={longitude}#map=16/{latitude}/{longitude}")) { UseShellExecute = true }); };
                     content.Children.Add(location);
                 }
                 else
@@ -332,7 +332,7 @@ public sealed partial class MainWindow : Window
                     previewGrid.Children.Add(photo);
 
                     var download = new System.Windows.Controls.Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(14), Cursor = System.Windows.Input.Cursors.Hand, Background = new SolidColorBrush(Color.FromArgb(170, 0, 0, 0)), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 8, 8), Child = new System.Windows.Shapes.Path { Data = Geometry.Parse("M 7 3 V 11 M 3 8 L 7 13 L 11 8"), Stroke = Brushes.White, StrokeThickness = 1.7, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round, Width = 14, Height = 14, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
-                    download.MouseLeftButtonUp += async (_, _) => { if (await store.DownloadAttachment(file) is { Length: > 0 }) StatusText.Text = T("Downloaded"); };
+                    download.MouseLeftButtonUp += async (_, args) => { args.Handled = true; await Run(async () => { if (await store.DownloadAttachment(file) is { Length: > 0 }) StatusText.Text = T("Downloaded"); }); };
                     previewGrid.Children.Add(download);
 
                     var card = new System.Windows.Controls.Border { Width = 220, Height = 160, CornerRadius = new CornerRadius(12), ClipToBounds = true, Background = new SolidColorBrush(Color.FromArgb(18, 100, 130, 160)), Cursor = System.Windows.Input.Cursors.Hand, Child = previewGrid };
@@ -407,7 +407,7 @@ public sealed partial class MainWindow : Window
             var text = Text(match.Value, 14); text.Foreground = accent; text.Cursor = System.Windows.Input.Cursors.Hand;
             // A mention opens the user's chat without the "@"; anything else is opened by the
             // shell as a URL.
-            text.MouseLeftButtonUp += (_, _) => { if (match.Value.StartsWith("@", StringComparison.Ordinal)) OpenUsernameInChat(match.Value[1..]); else Process.Start(new ProcessStartInfo(match.Value) { UseShellExecute = true }); };
+            text.MouseLeftButtonUp += (_, args) => { args.Handled = true; if (match.Value.StartsWith("@", StringComparison.Ordinal)) OpenUsernameInChat(match.Value[1..]); else Process.Start(new ProcessStartInfo(match.Value) { UseShellExecute = true }); };
             panel.Children.Add(text);
             position = match.Index + match.Length;
         }

@@ -183,12 +183,14 @@ finally{CryptographicOperations.ZeroMemory(bytes);}
 // A WPF element can have only one parent, so the player is detached before it is docked again.
 if(voicePlayer.Parent is Panel parent)parent.Children.Remove(voicePlayer);
 Dock(root,voicePlayer,System.Windows.Controls.Dock.Bottom);
-// An IOException while deleting the previous clip is ignored, so playback still moves on to the
-// new file.
+// The player lets go of the previous clip before it is deleted; an IOException while deleting it is
+// ignored, so playback still moves on to the new file.
+voicePlayer.Close();
 if(voiceFile is not null){try{File.Delete(voiceFile);}catch(IOException){}}voiceFile=path;
-voicePlayer.MediaFailed+=(_,args)=>SetStatus(args.ErrorException?.Message??T("Preview unavailable"));
+voicePlayer.MediaFailed-=VoiceFailed;voicePlayer.MediaFailed+=VoiceFailed;
 voicePlayer.Source=new Uri(path);voicePlayer.Play();
 }
+void VoiceFailed(object? sender,ExceptionRoutedEventArgs args)=>SetStatus(args.ErrorException?.Message??T("Preview unavailable"));
 void ShowLocation(){OpenLocationPicker();}
 void ShowRecorder(){
 var capture=store.CaptureVoiceSender();
@@ -218,7 +220,8 @@ SetStatus(ex.Message);
 }
 finally{recorder.Dispose();}
 },true));
-window.Closed+=(_,_)=>{clock.Stop();recorder.Dispose();};
+// A dismissed recorder is sending and is released once the send ends.
+window.Closed+=(_,_)=>{clock.Stop();if(!dismissed)recorder.Dispose();};
 window.Show();
 }
 static bool IsVoice(JsonObject file)=>Json.Name(file).ToLowerInvariant().Contains("uzvoice")|| Json.Text(file,"mime_type").StartsWith("audio/",StringComparison.OrdinalIgnoreCase)
@@ -250,7 +253,7 @@ grid.Children.Clear();
 foreach(var value in values.Take(96)){
 if(generation!=pageGeneration)break;
 var before=SystemParameters.SmallIconWidth;
-var picture=EmojiPicture(value);
+var picture=EmojiPicture(char.ConvertToUtf32(value,0).ToString("X"));
 if(generation!=pageGeneration)break;
 // Emoji without a bundled picture are skipped, not shown as blank cells.
 if(picture is null)continue;

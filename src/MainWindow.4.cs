@@ -140,10 +140,12 @@ public sealed partial class MainWindow : Window
         StackPanel list = new();
         shell.Children.Add(Scroll(list));
         content.Content = shell;
-        // Every keystroke sends its own request with no debounce, so responses can finish out of
-        // order and each one rebuilds the list.
-        query.TextChanged += async (_, _) =>
+        // Every keystroke sends its own request with no debounce; only the latest one's response
+        // rebuilds the list, and a failure shows in the status line.
+        int ticket = 0;
+        query.TextChanged += async (_, _) => await Run(async () =>
         {
+            int mine = ++ticket;
             string term = query.Text.Trim();
             list.Children.Clear();
             if (term.Length == 0)
@@ -153,6 +155,7 @@ public sealed partial class MainWindow : Window
             }
             var users = Json.Rows(
                 await store.Api.Call("users", null, new() { ["q"] = term }), "users");
+            if (mine != ticket) return;
             if (users.Count == 0)
             {
                 list.Children.Add(CenterNote("No results found"));
@@ -161,7 +164,7 @@ public sealed partial class MainWindow : Window
             foreach (JsonObject user in users)
             {
                 Border row = PersonRow(Json.Name(user), Json.Text(user, "username"), Json.Text(user, "avatar_path"));
-                row.MouseLeftButtonUp += async (_, _) =>
+                row.MouseLeftButtonUp += async (_, _) => await Run(async () =>
                 {
                     int id = await store.OpenUser(Json.Number(user, "id"));
                     // An id of 0 means no conversation could be opened, so the view stays on
@@ -172,10 +175,10 @@ public sealed partial class MainWindow : Window
                         page = "Chats";
                         ShowChats();
                     }
-                };
+                });
                 list.Children.Add(row);
             }
-        };
+        }, true);
         list.Children.Add(CenterNote("Search by username to find people."));
     }
     private async Task ShowCalls()
@@ -268,15 +271,15 @@ public sealed partial class MainWindow : Window
             results.Children.Add(CenterNote("Searching…"));
             try
             {
-                // The search itself is not guarded by the ticket. If an older search finishes
-                // after a newer one has started, both may write into the results list.
+                // A search that finishes after a newer one has started leaves the results alone.
                 var found = await store.Search(query.Text.Trim());
+                if (mine != ticket) return;
                 results.Children.Clear();
                 if (found.Count == 0) { results.Children.Add(CenterNote(query.Text.Trim().Length == 0 ? "Search conversations and messages." : "No results found")); return; }
                 foreach (JsonObject item in found)
                 {
                     Border row = PersonRow(Json.Name(item) + " · " + Json.Text(item, "sender_name"), Json.Text(item, "message_text"), Json.Text(item, "avatar_path"));
-                    row.MouseLeftButtonUp += async (_, _) => { await store.Load(Json.Number(item, "id")); page = "Chats"; ShowChats(); };
+                    row.MouseLeftButtonUp += async (_, _) => await Run(async () => { await store.Load(Json.Number(item, "id")); page = "Chats"; ShowChats(); });
                     results.Children.Add(row);
                 }
             }

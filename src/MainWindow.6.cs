@@ -46,9 +46,9 @@ public sealed partial class MainWindow : Window
             SetStatus(ex.Message);
             return;
         }
-        // Checked again after the network call, since a newer search may have started while this
-        // one was waiting on the server.
-        if(ticket != contactSearch)return;
+        // Checked again after the network call, since a newer search may have started or the page
+        // changed while this one was waiting on the server.
+        if(ticket != contactSearch || page != "Contacts")return;
         list.Children.Clear();
         // The signed-in user is removed from the results, so a search matching one's own name
         // shows "Nothing found" rather than oneself.

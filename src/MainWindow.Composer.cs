@@ -107,10 +107,11 @@ public sealed partial class MainWindow
         if (mine && message.Id > 0)
         {
             int read = Math.Max(0, Json.Number(message.Data, "read_count"));
-            // The received count is clamped between the read count and the recipient count. For
-            // example, read 2, received 1 and recipients 3 give received 2.
-            int received = Math.Clamp(Json.Number(message.Data, "received_count"), read, Json.Number(message.Data, "recipient_count"));
-            bottom.Children.Add(new TextBlock { Text = read > 0 ? " ✓✓" : received > 0 ? " ✓" : " •", FontSize = 11, Foreground = store.Selected > 0 && read >= Math.Max(1, Json.Number(store.Conversations.FirstOrDefault(conversation => Json.Number(conversation, "id") == store.Selected), "other_last_read_message_id")) ? System.Windows.Media.Brushes.WhiteSmoke : new SolidColorBrush(Color.FromArgb(160, 255, 255, 255)) });
+            // The received count is clamped between the read count and the recipient count, the
+            // latter never below the read count. For example, read 2, received 1 and recipients 3
+            // give received 2.
+            int received = Math.Clamp(Json.Number(message.Data, "received_count"), read, Math.Max(read, Json.Number(message.Data, "recipient_count")));
+            bottom.Children.Add(new TextBlock { Text = read > 0 ? " ✓✓" : received > 0 ? " ✓" : " •", FontSize = 11, Foreground = store.Selected > 0 && message.Id <= Json.Number(store.Conversations.FirstOrDefault(conversation => Json.Number(conversation, "id") == store.Selected), "other_last_read_message_id") ? System.Windows.Media.Brushes.WhiteSmoke : new SolidColorBrush(Color.FromArgb(160, 255, 255, 255)) });
         }
         stack.Children.Add(bottom);
         bubble.Child = stack;

@@ -35,12 +35,16 @@ public sealed partial class MainWindow
         PlaceholderText(query, mode == "Contacts" ? "Nickname" : mode == "Drafts" ? "Draft" : "Conversation");
         var keep = list.Children.Count + 1;
         list.Children.Add(Input(query));
+        var fills = 0;
         async Task FillRows()
         {
+            // A fill that a newer keystroke overtook adds nothing after its search returns.
+            var mine = ++fills;
             list.Children.RemoveRange(keep, list.Children.Count - keep);
             var needle = query.Text.Trim();
             var matches = mode != "Contacts" ? new List<JsonObject>() :
                 Json.Rows(await store.Api.Call("locator_search", new JsonObject { ["locator"] = "ralrotra://users", ["query"] = needle, ["limit"] = 1000 })).FirstOrDefault() is { } found ? new List<JsonObject> { found } : new List<JsonObject>();
+            if (mine != fills) return;
             var identityMatch = matches.FirstOrDefault();
             var existing = identityMatch is null ? null : store.Member(store.ConversationForIdentity(Json.Text(identityMatch, "identity_id")), store.User);
             // An invitation is offered when there is no conversation with the identity yet or the
@@ -63,7 +67,7 @@ public sealed partial class MainWindow
                 list.Children.Add(panel);
             }
         }
-        query.TextChanged += async (_, _) => await FillRows();
+        query.TextChanged += async (_, _) => await Run(FillRows, true);
         // First fill runs now; later ones follow each text change.
         await FillRows();
     }

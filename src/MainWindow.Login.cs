@@ -93,7 +93,7 @@ public sealed partial class MainWindow
         { 
             // The corner radii round only the outer corners, so the two tabs join flush in the
             // middle.
-            var tab = new Border { Background = picked ? new SolidColorBrush(Color.FromRgb(31, 139, 255)) : System.Windows.Media.Brushes.White, BorderThickness = picked ? new Thickness(0) : new Thickness(1), BorderBrush = new SolidColorBrush(Color.FromRgb(15, 23, 42)), CornerRadius = new CornerRadius(8, column == 0 ? 0 : 8, column == 0 ? 8 : 0, 8), Padding = new Thickness(0, 12, 0, 12), CacheMode = new BitmapCache(), Child = UiKit.Text(text, 14, picked ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal, picked ? System.Windows.Media.Brushes.White : new SolidColorBrush(Color.FromRgb(20, 25, 35)), HorizontalAlignment.Center) };
+            var tab = new Border { Background = picked ? new SolidColorBrush(Color.FromRgb(31, 139, 255)) : System.Windows.Media.Brushes.White, BorderThickness = picked ? new Thickness(0) : new Thickness(1), BorderBrush = new SolidColorBrush(Color.FromRgb(15, 23, 42)), CornerRadius = new CornerRadius(column == 0 ? 8 : 0, column == 0 ? 0 : 8, column == 0 ? 0 : 8, column == 0 ? 8 : 0), Padding = new Thickness(0, 12, 0, 12), CacheMode = new BitmapCache(), Child = UiKit.Text(text, 14, picked ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal, picked ? System.Windows.Media.Brushes.White : new SolidColorBrush(Color.FromRgb(20, 25, 35)), HorizontalAlignment.Center) };
             tab.Cursor = picked ? System.Windows.Input.Cursors.Arrow : System.Windows.Input.Cursors.Hand;
             // A tab click rebuilds the page only when it picks the other mode. Clicking the
             // current tab does nothing.

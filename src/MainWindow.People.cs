@@ -83,19 +83,23 @@ public sealed partial class MainWindow
         PlaceholderText(query, mode == "Devices" ? "Sender nickname" : mode == "Groups" ? "Group nickname" : "Nickname");
         var keep = list.Children.Count + 1;
         list.Children.Add(Input(query));
+        var renders = 0;
         async Task Render()
         {
             // Each keystroke replaces the rows below the query box; the box keeps its text and focus.
+            // A render that a newer keystroke overtook adds nothing after its calls return.
+            var mine = ++renders;
             list.Children.RemoveRange(keep, list.Children.Count - keep);
             var match = Json.Rows(await store.Api.Call("locator_search", new JsonObject { ["locator"] = uri, ["query"] = query.Text.Trim(), ["limit"] = 200 })).FirstOrDefault();
+            if (mine != renders) return;
             if (match is null) list.Children.Add(Note("No matching people were found."));
             else await FillDirected(list, "Send location to", new List<JsonObject> { match }, person => Start("ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id"))));
-            void FillSearch(string heading, string kind, Func<JsonObject, string> link)
+            async Task FillSearch(string heading, string kind, Func<JsonObject, string> link)
             {
-                // Blocks on the call with Result inside an async render rather than awaiting it.
-                var people = Json.Rows(store.Api.Call("common_search", null, new JsonObject { ["query"] = query.Text.Trim(), ["types"] = kind, ["limit"] = 200 }).Result)
+                var people = Json.Rows(await store.Api.Call("common_search", null, new JsonObject { ["query"] = query.Text.Trim(), ["types"] = kind, ["limit"] = 200 }))
                     .Where(person => Json.Number(person, "id") != Json.Number(store.User, "id"))
                     .OrderBy(person => Json.Name(person), StringComparer.CurrentCultureIgnoreCase).ToList();
+                if (mine != renders) return;
                 // Groups always show a heading, even with no results; other modes only when
                 // something was found.
                 if (mode == "Groups" || people.Count > 0) list.Children.Add(Note(heading));
@@ -109,10 +113,10 @@ public sealed partial class MainWindow
                     list.Children.Add(row);
                 }
             }
-            if (mode != "Devices") FillSearch(mode == "Groups" ? "Groups" : "Users", mode == "Groups" ? "group" : "user", person => "ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id")));
-            if (mode == "Devices" && Json.Rows(store.Api.Call("devices_list").Result, "devices").Count > 0)
-                FillSearch("Devices", "device", person => "ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id")) + "&sender=1");
+            if (mode != "Devices") await FillSearch(mode == "Groups" ? "Groups" : "Users", mode == "Groups" ? "group" : "user", person => "ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id")));
+            if (mode == "Devices" && Json.Rows(await store.Api.Call("devices_list"), "devices").Count > 0)
+                await FillSearch("Devices", "device", person => "ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id")) + "&sender=1");
         }
-        query.TextChanged += async (_, _) => await Render();
+        query.TextChanged += async (_, _) => await Run(Render, true);
     }
 }

@@ -80,10 +80,9 @@ public sealed partial class MainWindow : Window
             // A fresh client id per send attempt.
             bool sent = await store.Send(world => new Chat(world).SendLocation(
                 conversation, Guid.NewGuid().ToString(), latitude, longitude));
-            // On failure the current notice text becomes the error message, so the button handler
-            // shows whatever the notice already held.
+            // Not sent when the conversation or account changed while sending.
             if (!sent)
-                throw new InvalidOperationException(notice.Text);
+                throw new InvalidOperationException(T("The conversation changed. Reopen the picker before sending."));
             dismissed = true;
             // window is assigned before Show, and Send is only reachable from its buttons, so it
             // is non-null here.
@@ -335,15 +334,18 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(12, 16, 12, 11), Cursor = Cursors.Hand
         };
         // After logout the desktop state of the session is reset and this window shows the
-        // sign-in page.
+        // sign-in page; a logout that fails shows its error in the status line.
         signOut.MouseLeftButtonUp += async (_, _) =>
         {
             if (MessageBox.Show(this, T("Sign out"), "RalroTra", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                 return;
-            await store.Logout();
-            ResetDesktop();
-            attachmentImages.Clear(); page = "Chats";
-            ShowLogin();
+            await Run(async () =>
+            {
+                await store.Logout();
+                ResetDesktop();
+                attachmentImages.Clear(); page = "Chats";
+                ShowLogin();
+            });
         };
         Dock(menu, signOut, System.Windows.Controls.Dock.Bottom);
         menu.Children.Add(Scroll(list));

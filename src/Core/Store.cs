@@ -522,7 +522,7 @@ public sealed partial class Store : IDisposable
         if (bytes.LongLength > 25 * 1024 * 1024) throw new IOException("File exceeds the 25 MB limit");
         (byte[] sealedBytes, string key) = MessageCrypto.EncryptFile(bytes);
         string extension = Path.GetExtension(name).ToLowerInvariant();
-        string mime = voice ? "audio/mp4" : extension switch { ".jpg" or ".jpeg" or ".heic" => "image/jpeg", ".png" => "image/png", ".gif" => "image/gif", ".webp" => "image/webp", ".pdf" => "application/pdf", ".mp4" => "video/mp4", ".txt" => "text/plain", _ => "application/octet-stream" };
+        string mime = voice ? "audio/mp4" : extension switch { ".jpg" or ".jpeg" => "image/jpeg", ".heic" => "image/heic", ".png" => "image/png", ".gif" => "image/gif", ".webp" => "image/webp", ".pdf" => "application/pdf", ".mp4" => "video/mp4", ".txt" => "text/plain", _ => "application/octet-stream" };
         JsonObject uploaded = await Api.Upload(sealedBytes, name, conversation, false, mime, voice);
         // The session is checked again after the upload, before anything is written to the cache.
         Valid();
@@ -592,11 +592,16 @@ public sealed partial class Store : IDisposable
     }
     public async Task Delete(int message)
     {
+        // The conversation and session are taken before the call, so a switch while it waits
+        // rewrites only the conversation the message was in, and a changed session none.
+        int conversation = Selected;
+        IHistory? currentHistory = history;
         await Api.Call("messages_delete", new JsonObject { ["message_id"] = message });
-        JsonObject cached = history!.Load(Selected);
+        if (!ReferenceEquals(history, currentHistory)) throw new OperationCanceledException("Session changed.");
+        JsonObject cached = history!.Load(conversation);
         cached["messages"] = Json.Array(Json.Rows(cached, "messages").Where(row => Json.Number(row, "id") != message));
-        history.Save(Selected, cached);
-        Messages = Render(Json.Rows(cached, "messages"));
+        history.Save(conversation, cached);
+        if (Selected == conversation) Messages = Render(Json.Rows(cached, "messages"));
     }
     public async Task CreateConversation(IEnumerable<int> ids, string title, bool group)
     {
