@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
             if (store.Selected != conversation || Json.Number(store.User, "id") != account || page != "Chats")
                 throw new InvalidOperationException(T("The conversation changed. Reopen the picker before sending."));
             // A fresh client id per send attempt.
-            bool sent = await store.Send(world => new Chat(world).SendLocation(
+            bool sent = await store.Send(store => new Chat(store).SendLocation(
                 conversation, Guid.NewGuid().ToString(), latitude, longitude));
             // Not sent when the conversation or account changed while sending.
             if (!sent)
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
             // The draft save is blocked on synchronously inside the Closed handler, so the UI
             // thread waits for it.
             if (!dismissed && map.Selection.Latitude is >= -90 and <= 90 &&
-                store.Send(world => new Chat(world).DraftLocation(
+                store.Send(store => new Chat(store).DraftLocation(
                     conversation, store.Draft?.ClientId ?? Guid.NewGuid().ToString(), map.Selection.Latitude,
                     map.Selection.Longitude)).GetAwaiter().GetResult())
                 RenderChats();

@@ -23,7 +23,7 @@ private async Task<JsonObject> Send(HttpRequestMessage request,CancellationToken
 /// Endpoint names are limited to lowercase letters and underscores, so they cannot change the path.
 /// Query keys and values are escaped.
 /// </summary>
-public async Task<JsonObject> Call(string endpoint,JsonObject? body=null,Dictionary<string,string>? query=null,CancellationToken cancellation=default){if(!Regex.IsMatch(endpoint,"^[a-z_]+$"))throw new ArgumentException("Invalid endpoint");var q=query==null?"":"?"+string.Join("&",query.Select(pair=>Uri.EscapeDataString(pair.Key)+"="+Uri.EscapeDataString(pair.Value)));using var request=Request(body==null?HttpMethod.Get:HttpMethod.Post,new Uri(Origin,"/api/"+endpoint+".php"+q),body==null?null:new StringContent(body.ToJsonString(),Encoding.UTF8,"application/json"));return await Send(request,cancellation).ConfigureAwait(false);}
+public async Task<JsonObject> Call(string endpoint,JsonObject? body=null,Dictionary<string,string>? query=null,CancellationToken cancellation=default){if(!Regex.IsMatch(endpoint,"^[a-z_]+$"))throw new ArgumentException("Invalid endpoint");var queryString=query==null?"":"?"+string.Join("&",query.Select(pair=>Uri.EscapeDataString(pair.Key)+"="+Uri.EscapeDataString(pair.Value)));using var request=Request(body==null?HttpMethod.Get:HttpMethod.Post,new Uri(Origin,"/api/"+endpoint+".php"+queryString),body==null?null:new StringContent(body.ToJsonString(),Encoding.UTF8,"application/json"));return await Send(request,cancellation).ConfigureAwait(false);}
 /// <summary>
 /// Quotes and line breaks in the filename are replaced so the multipart header cannot be broken.
 /// Only avatar uploads declare the real MIME type for the file part.

@@ -15,7 +15,7 @@ namespace ObroZo.Core
 		/// Text that fails to parse as an int, fractions included, gives 0.
 		/// </summary>
 		public static int Number(this JsonNode? node, string key) => int.TryParse(node.Text(key), out var value) ? value : 0;
-		public static bool Flag(this JsonNode? node, string key) { var value = node.Text(key); return value is "true" or "1"; }
+		public static bool Flag(this JsonNode? node, string key) => node.Text(key) is "true" or "1";
 		/// <summary>
 		/// Items that are not objects are skipped, and the clones can be changed without touching
 		/// the source.
@@ -23,7 +23,7 @@ namespace ObroZo.Core
 		public static List<JsonObject> Rows(this JsonNode? node, string key) => node?[key] is JsonArray rows
 			? rows.OfType<JsonObject>().Select(row => (JsonObject)row.DeepClone()).ToList()
 			: [];
-		public static JsonArray Array(IEnumerable<JsonObject> values) => new([.. values.Select(value => (JsonNode?)value.DeepClone())]);
+		public static JsonArray Array(IEnumerable<JsonObject> values) => new([.. values.Select(value => value.DeepClone())]);
 		/// <summary>
 		/// The display name of any row: a conversation's title, a person's display name or username,
 		/// a file's original name, a device's label; "" for null.

@@ -43,7 +43,7 @@ public sealed record LocationDraft(string ClientId, sbyte Latitude, int Longitud
 /// <summary>
 /// Location sharing in one conversation, on behalf of the Store it is given.
 /// </summary>
-public sealed class Chat(Store world)
+public sealed class Chat(Store store)
 {
     /// <summary>
     /// Sends the point as "uzloc1:" text, which the message list draws as a map, and drops the
@@ -53,13 +53,13 @@ public sealed class Chat(Store world)
     public async Task<bool> SendLocation(int conversation, string clientId, sbyte latitude, int longitude)
     {
         bool sent = false;
-        await world.Send("", () => sent = true, "uzloc1:" + new JsonObject { ["lat"] = (int)latitude, ["lon"] = longitude }.ToJsonString(), targetConversation: conversation);
-        if (sent) world.KeepLocationDraft(conversation, null);
+        await store.Send("", () => sent = true, "uzloc1:" + new JsonObject { ["lat"] = (int)latitude, ["lon"] = longitude }.ToJsonString(), targetConversation: conversation);
+        if (sent) store.KeepLocationDraft(conversation, null);
         return sent;
     }
     /// <summary>
     /// Saves at once, on the calling thread: the picker's Closed handler blocks on the result.
     /// </summary>
     public Task<bool> DraftLocation(int conversation, string clientId, sbyte latitude, int longitude) =>
-        Task.FromResult(world.KeepLocationDraft(conversation, new LocationDraft(clientId, latitude, longitude)));
+        Task.FromResult(store.KeepLocationDraft(conversation, new LocationDraft(clientId, latitude, longitude)));
 }

@@ -139,16 +139,14 @@ public sealed class ManagedHttpsHandler(Action<string>? diagnostic = null) : Htt
 
         protected override IList<ServerName>? GetSniServerNames()
         {
-            var names = new List<ServerName> { new(NameType.host_name, Encoding.ASCII.GetBytes(host)) };
-            return names;
+            return new List<ServerName> { new(NameType.host_name, Encoding.ASCII.GetBytes(host)) };
         }
 
         protected override IList<ProtocolName>? GetProtocolNames()
         {
             // HTTP/1.1 is the only ALPN value offered, since the request is written by hand in
             // HTTP/1.1 form.
-            var names = new List<ProtocolName> { ProtocolName.Http_1_1 };
-            return names;
+            return new List<ProtocolName> { ProtocolName.Http_1_1 };
         }
     }
 

@@ -167,10 +167,9 @@ public static class MessageCrypto
             // The 6-byte marker comes before the sealed data; DecryptFile skips exactly these 6
             // bytes.
             var magic = "UZENC1"u8.ToArray();
-            var sealed_ = Seal(data, key);
             // The returned key is Base64 text built before the byte key is zeroed, so it stays
             // usable.
-            return ([.. magic, .. sealed_], Convert.ToBase64String(key));
+            return ([.. magic, .. Seal(data, key)], Convert.ToBase64String(key));
         }
         finally { CryptographicOperations.ZeroMemory(key); }
     }

@@ -7,8 +7,8 @@ public static class P256
 {
     private static readonly BigInteger Prime = Hex("FFFFFFFF00000001000000000000000000000000FFFFFFFFFFFFFFFFFFFFFFFF");
     private static readonly BigInteger Order = Hex("FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551");
-    private static readonly BigInteger Bx = Hex("6B17D1F2E12C4247F8BCE6E563A440F277037D812DEB33A0F4A13945D898C296");
-    private static readonly BigInteger By = Hex("4FE342E2FE1A7F9B8EE7EB4A7C0F9E162BCE33576B315ECECBB6406837BF51F5");
+    private static readonly BigInteger Gx = Hex("6B17D1F2E12C4247F8BCE6E563A440F277037D812DEB33A0F4A13945D898C296");
+    private static readonly BigInteger Gy = Hex("4FE342E2FE1A7F9B8EE7EB4A7C0F9E162BCE33576B315ECECBB6406837BF51F5");
     private static readonly BigInteger B = Hex("5AC635D8AA3A93E7B3EBBD55769886BC651D06B0CC53B0F63BCE3C3E27D2604B");
 
     public static byte[] Scalar()
@@ -22,7 +22,7 @@ public static class P256
 
     public static (byte[] X, byte[] Y) Public(byte[] scalar)
     {
-        var point = Multiply(From(scalar), Bx, By);
+        var point = Multiply(From(scalar), Gx, Gy);
         return (Bytes(point.X), Bytes(point.Y));
     }
 
@@ -30,15 +30,15 @@ public static class P256
     {
         if (peerX.Length != 32 || peerY.Length != 32)
             throw new CryptographicException("Invalid P-256 public key");
-        var peer = new BigInteger(peerX, true, true);
-        var peerOther = new BigInteger(peerY, true, true);
+        var x = new BigInteger(peerX, true, true);
+        var y = new BigInteger(peerY, true, true);
         // Points off the curve are rejected before multiplying, so a crafted peer point cannot
         // leak the scalar.
-        if (!OnCurve(peer, peerOther))
+        if (!OnCurve(x, y))
             throw new CryptographicException("Invalid P-256 public key");
         // The shared secret is the X coordinate of scalar times the peer point, as 32 big-endian
         // bytes.
-        var point = Multiply(From(scalar), peer, peerOther);
+        var point = Multiply(From(scalar), x, y);
         return Bytes(point.X);
     }
 

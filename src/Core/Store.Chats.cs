@@ -43,7 +43,7 @@ public sealed partial class Store
         return true;
     }
     /// <summary>
-    /// Runs an operation with this Store as its world, e.g. store.Send(world => new Chat(world)…).
+    /// Runs an operation on this Store, e.g. store.Send(store => new Chat(store)…).
     /// </summary>
     public Task<bool> Send(Func<Store, Task<bool>> operation) => operation(this);
     public Task SendSelected(string text) => Send(text, () => { });

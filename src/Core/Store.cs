@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using ObroZo.Core;
 
 namespace ObroZo.Core;
 
@@ -532,7 +531,7 @@ public sealed partial class Store : IDisposable
         uploaded["original_name"] = name;
         if (voice) uploaded["mime_type"] = "audio/mp4";
         JsonObject cached = currentHistory.Load(conversation);
-        List<JsonObject> files = Json.Rows(cached, "pending_files").Select(item => (JsonObject)item.DeepClone()).ToList();
+        List<JsonObject> files = Json.Rows(cached, "pending_files");
         files.Add(uploaded);
         cached["pending_files"] = Json.Array(files);
         currentHistory.Save(conversation, cached);
@@ -608,8 +607,8 @@ public sealed partial class Store : IDisposable
         JsonObject created = await Api.Call("conversations_create", new JsonObject { ["type"] = group ? "group" : "direct", ["title"] = title, ["member_ids"] = new JsonArray([.. ids.Select(x => JsonValue.Create(x))]) });
         int id = Json.Number(created, "conversation_id");
         if (id <= 0) throw new IOException("Invalid conversation response");
-        JsonObject conversations = await Api.Call("conversations_list");
-        Conversations = Json.Rows(conversations, "conversations");
+        JsonObject response = await Api.Call("conversations_list");
+        Conversations = Json.Rows(response, "conversations");
         await Choose(id);
         // Titles resolve in the background, and errors in that task are not observed here.
         _ = ResolveTitles();

@@ -35,7 +35,7 @@ public sealed class ChatTests
         int chat = a.Selected;
         // The location goes to the chat it was given, not to the one selected now.
         await a.CreateConversation([Json.Number(b.User, "id")], "Other", true);
-        await a.Send(world => new Chat(world).SendLocation(chat, Guid.NewGuid().ToString(), 41, 69));
+        await a.Send(store => new Chat(store).SendLocation(chat, Guid.NewGuid().ToString(), 41, 69));
         await b.LoadMessages();
         Assert.Equal("uzloc1:{\"lat\":41,\"lon\":69}", b.Messages.Single().Text);
     }
@@ -45,13 +45,13 @@ public sealed class ChatTests
     {
         var (a, _) = await Pair();
         int chat = a.Selected;
-        Assert.True(a.Send(world => new Chat(world).DraftLocation(chat, "draft-1", -34, 151)).GetAwaiter().GetResult());
+        Assert.True(a.Send(store => new Chat(store).DraftLocation(chat, "draft-1", -34, 151)).GetAwaiter().GetResult());
         a.CloseChat();
         Assert.Null(a.Draft);
         await a.Choose(chat);
         Assert.Equal(new LocationDraft("draft-1", -34, 151), a.Draft);
         // Sending a location replaces the draft.
-        await a.Send(world => new Chat(world).SendLocation(chat, Guid.NewGuid().ToString(), -34, 151));
+        await a.Send(store => new Chat(store).SendLocation(chat, Guid.NewGuid().ToString(), -34, 151));
         Assert.Null(a.Draft);
     }
 }
