@@ -35,7 +35,7 @@ public sealed partial class MainWindow
         await Run(() => PreviewImage(file), false);
     }
 
-    private async void OpenAttachmentAsync(JsonObject file,
+    private async void SaveAttachmentClicked(JsonObject file,
         MouseButtonEventArgs args)
     {
         args.Handled = true;

@@ -50,17 +50,16 @@ public sealed partial class MainWindow
             // An invitation is offered when there is no conversation with the identity yet or the
             // contact was never added.
             if (identityMatch is not null && (existing is null || Json.Number(existing, "contact_added") == 0))
-                await FillDirected(list, "Send invitation to", new List<JsonObject> { identityMatch }, async person => {
+                await FillPeople(list, "Send invitation to", new List<JsonObject> { identityMatch }, async person => {
                     var result = await store.Api.Call("contact_directed_send", new JsonObject { ["identity_id"] = Json.Text(person, "identity_id") });
                     if (Json.Flag(result, "existing")) SelectConversation(Json.Number(result, "conversation_id")); else ShowWorkspace();
                 });
             // An empty needle matches every row, so a blank query lists all conversations.
-            var labels = rows.Where(row => Json.Name(row).Contains(needle, StringComparison.CurrentCultureIgnoreCase)).ToList();
-            foreach (var row in labels)
+            var matching = rows.Where(row => Json.Name(row).Contains(needle, StringComparison.CurrentCultureIgnoreCase)).ToList();
+            foreach (var row in matching)
             {
                 var panel = new DockPanel { Margin = new Thickness(0, 7, 0, 7) };
                 Dock(panel, new Avatar(row) { Margin = new Thickness(10, 0, 0, 0) });
-                string mark = Json.Number(row, "is_group") == 1 ? "Group" : Json.Number(row, "is_saved") == 1 ? "Saved" : "Direct";
                 var open = BareButton(new TextBlock { Text = Json.Name(row), Foreground = accent }, () => { SelectConversation(Json.Number(row, "id")); return Task.CompletedTask; });
                 open.Margin = new Thickness(10, 0, 0, 0);
                 panel.Children.Add(open);

@@ -68,21 +68,21 @@ public sealed partial class MainWindow
         grid.Children.Add(brandHost);
         grid.Children.Add(form);
 
-        var fox = UiKit.Icon("TavsirNode", "✦", 68, 18, 1.34, System.Windows.HorizontalAlignment.Center);
-        fox.Margin = new Thickness(0, 0, 0, 6);
-        form.Children.Add(fox);
+        var formLogo = UiKit.Icon("TavsirNode", "✦", 68, 18, 1.34, System.Windows.HorizontalAlignment.Center);
+        formLogo.Margin = new Thickness(0, 0, 0, 6);
+        form.Children.Add(formLogo);
 
-        var brandRowLegacy = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 6) };
-        var ralrotraLegacy = Label("RALROTRA", 25, System.Windows.FontWeights.Black, Color.FromRgb(31, 139, 255), new Thickness(0, 0, 5, 0));
-        ralrotraLegacy.VerticalAlignment = VerticalAlignment.Bottom;
-        var messengerLegacy = Label("MESSENGER", 25, System.Windows.FontWeights.Black, Color.FromRgb(20, 25, 35));
-        messengerLegacy.VerticalAlignment = VerticalAlignment.Bottom;
-        var tagLegacy = Label(T("powerful and unique messenger"), 12, System.Windows.FontWeights.SemiBold, Color.FromRgb(97, 107, 119), new Thickness(0, 0, 0, 28));
-        tagLegacy.VerticalAlignment = VerticalAlignment.Bottom;
-        brandRowLegacy.Children.Add(ralrotraLegacy);
-        brandRowLegacy.Children.Add(messengerLegacy);
-        brandRowLegacy.Children.Add(tagLegacy);
-        form.Children.Add(brandRowLegacy);
+        var formBrandRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 6) };
+        var formBrandName = Label("RALROTRA", 25, System.Windows.FontWeights.Black, Color.FromRgb(31, 139, 255), new Thickness(0, 0, 5, 0));
+        formBrandName.VerticalAlignment = VerticalAlignment.Bottom;
+        var formBrandWord = Label("MESSENGER", 25, System.Windows.FontWeights.Black, Color.FromRgb(20, 25, 35));
+        formBrandWord.VerticalAlignment = VerticalAlignment.Bottom;
+        var formTagline = Label(T("powerful and unique messenger"), 12, System.Windows.FontWeights.SemiBold, Color.FromRgb(97, 107, 119), new Thickness(0, 0, 0, 28));
+        formTagline.VerticalAlignment = VerticalAlignment.Bottom;
+        formBrandRow.Children.Add(formBrandName);
+        formBrandRow.Children.Add(formBrandWord);
+        formBrandRow.Children.Add(formTagline);
+        form.Children.Add(formBrandRow);
         string welcome = register ? T("Welcome to OBROZO") : T("Sign in to OBROZO");
         form.Children.Add(Label(welcome, 12, System.Windows.FontWeights.SemiBold, Color.FromRgb(97, 107, 119), new Thickness(0, 0, 0, 24)));
 
@@ -149,14 +149,14 @@ public sealed partial class MainWindow
         // IsDefault lets Enter submit from the text fields.
         primary.IsDefault = true;
         form.Children.Add(primary);
-        var staySix = UiKit.Text(T("Remenber me"), 13, System.Windows.FontWeights.Normal, new SolidColorBrush(Color.FromRgb(139, 148, 158)), HorizontalAlignment.Center);
-        staySix.Margin = new Thickness(0, -10, 0, 16);
-        form.Children.Add(staySix);
+        var rememberMe = UiKit.Text(T("Remenber me"), 13, System.Windows.FontWeights.Normal, new SolidColorBrush(Color.FromRgb(139, 148, 158)), HorizontalAlignment.Center);
+        rememberMe.Margin = new Thickness(0, -10, 0, 16);
+        form.Children.Add(rememberMe);
         
-        var created = Label("© 2022 - " + DateTime.Now.ToString("yyyy") + " RALROTRA System, version 1.0, All Right Reserved.", 13, System.Windows.FontWeights.Normal, new SolidColorBrush(Color.FromRgb(139, 148, 158)), new Thickness(0, -10, 0, 16));
-        created.TextWrapping = System.Windows.TextWrapping.Wrap;
-        created.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-        form.Children.Add(created);
+        var copyright = Label("© 2022 - " + DateTime.Now.ToString("yyyy") + " RALROTRA System, version 1.0, All Right Reserved.", 13, System.Windows.FontWeights.Normal, new SolidColorBrush(Color.FromRgb(139, 148, 158)), new Thickness(0, -10, 0, 16));
+        copyright.TextWrapping = System.Windows.TextWrapping.Wrap;
+        copyright.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+        form.Children.Add(copyright);
         if (register)
         {
             // In registration mode, Enter in the password boxes is handled explicitly so that it

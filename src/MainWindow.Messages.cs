@@ -37,8 +37,8 @@ public sealed partial class MainWindow : Window
                 subtitle.Foreground = muted;
                 subtitle.Margin = new Thickness(0, 6, 0, 0);
                 stack.Children.Add(subtitle);
-                var grid = new DockPanel { Margin = new Thickness(12) };
-                Dock(grid, new Avatar(Json.Name(row), Json.Text(row, "avatar_url"), accent, 44), System.Windows.Controls.Dock.Left);
+                var layout = new DockPanel { Margin = new Thickness(12) };
+                Dock(layout, new Avatar(Json.Name(row), Json.Text(row, "avatar_url"), accent, 44), System.Windows.Controls.Dock.Left);
                 if (Json.Number(row, "unread_count") > 0)
                 {
                     var chip = new System.Windows.Controls.Border
@@ -57,16 +57,16 @@ public sealed partial class MainWindow : Window
                         FontWeight = FontWeights.Bold
                     };
 
-                    Dock(grid, chip, System.Windows.Controls.Dock.Right);
+                    Dock(layout, chip, System.Windows.Controls.Dock.Right);
                 }
-                grid.Children.Add(stack);
+                layout.Children.Add(stack);
                 
                 var selected = Json.Number(row, "id") == store.Selected;
                 var border = new System.Windows.Controls.Border
                 {
                     Background = selected ? Tint() : Brushes.Transparent,
                     CornerRadius = new CornerRadius(14),
-                    Child = grid
+                    Child = layout
                 };
                 var item = new ListBoxItem { Content = border, Tag = Json.Number(row, "id"), HorizontalContentAlignment = HorizontalAlignment.Stretch };
                 var menu = new ContextMenu();
@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
     {
         pending.Children.Clear();
         if (store.PendingFiles.Count == 0) return;
-        var grid = new WrapPanel { Margin = new Thickness(22, 8, 22, 0) };
+        var strip = new WrapPanel { Margin = new Thickness(22, 8, 22, 0) };
         foreach (var file in store.PendingFiles)
         {
             var id = Json.Number(file, "id");
@@ -199,9 +199,9 @@ public sealed partial class MainWindow : Window
             remove.MouseLeftButtonUp += (_, _) => { store.RemoveAttachment(id); UpdatePending(); };
             remove.ToolTip = $"{T("Remove attachment")}: {Json.Name(file)}";
             item.Children.Add(remove);
-            grid.Children.Add(item);
+            strip.Children.Add(item);
         }
-        pending.Children.Add(grid);
+        pending.Children.Add(strip);
     }
 
     private async Task Send()
@@ -339,7 +339,7 @@ public sealed partial class MainWindow : Window
                     // Handled stops the click from reaching the message border, whose handler
                     // would otherwise toggle the selection. The image is marked as viewed only
                     // after it was opened and only if the attachment has an id.
-                    card.MouseLeftButtonUp += async (_, args) => { await OpenPhoto(file, photo, args); if (Json.NullableNumber(file, "id") is { } attachment) await Run(() => store.MarkAttachmentViewed(attachment), true); };
+                    card.MouseLeftButtonUp += async (_, args) => { await OpenPhoto(file, photo, args); if (Json.NullableNumber(file, "id") is { } attachmentId) await Run(() => store.MarkAttachmentViewed(attachmentId), true); };
                     content.Children.Add(card);
                 }
                 else

@@ -35,9 +35,9 @@ public sealed partial class MainWindow
         }
         Dock(shell, modes, System.Windows.Controls.Dock.Top);
         shell.Children.Add(Scroll(rows));
-        (query, list) = (box, rows);
+        (peopleQuery, peopleList) = (box, rows);
         content.Content = shell;
-        query.TextChanged += async (_, _) => await SearchPeople();
+        peopleQuery.TextChanged += async (_, _) => await SearchPeople();
         rows.Children.Add(CenterNote("Search by username to find people."));
     }
 
@@ -62,7 +62,7 @@ public sealed partial class MainWindow
     /// Adds the heading and one row per person (picture and name); a click on the name runs the
     /// action for that person. An empty list adds nothing.
     /// </summary>
-    Task FillDirected(StackPanel list, string heading, List<JsonObject> people, Func<JsonObject, Task> action)
+    Task FillPeople(StackPanel list, string heading, List<JsonObject> people, Func<JsonObject, Task> action)
     {
         if (people.Count == 0) return Task.CompletedTask;
         list.Children.Add(Note(heading));

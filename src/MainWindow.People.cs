@@ -73,10 +73,9 @@ public sealed partial class MainWindow
     {
         var uri = mode == "Groups" ? "ralrotra://chats" : "ralrotra://users";
         var result = await store.Api.Call("locator_search", new JsonObject { ["locator"] = uri, ["limit"] = 1000 });
-        var people = Json.Rows(result, "items");
         // Only the Devices mode lists expected senders, excluding the current user.
         if (mode == "Devices")
-            await FillDirected(list, "Messages from people you are expecting",
+            await FillPeople(list, "Messages from people you are expecting",
                 Json.Rows(result, "expected_senders").Where(user => Json.Number(user, "id") != Json.Number(store.User, "id")).ToList(),
                 person => Start("ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id"))));
         var query = new TextBox { Margin = new Thickness(0) };
@@ -88,18 +87,18 @@ public sealed partial class MainWindow
         {
             // Each keystroke replaces the rows below the query box; the box keeps its text and focus.
             // A render that a newer keystroke overtook adds nothing after its calls return.
-            var mine = ++renders;
+            var ticket = ++renders;
             list.Children.RemoveRange(keep, list.Children.Count - keep);
             var match = Json.Rows(await store.Api.Call("locator_search", new JsonObject { ["locator"] = uri, ["query"] = query.Text.Trim(), ["limit"] = 200 })).FirstOrDefault();
-            if (mine != renders) return;
+            if (ticket != renders) return;
             if (match is null) list.Children.Add(Note("No matching people were found."));
-            else await FillDirected(list, "Send location to", new List<JsonObject> { match }, person => Start("ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id"))));
+            else await FillPeople(list, "Send location to", new List<JsonObject> { match }, person => Start("ralrotra://user?identity_id=" + Uri.EscapeDataString(Json.Text(person, "identity_id"))));
             async Task FillSearch(string heading, string kind, Func<JsonObject, string> link)
             {
                 var people = Json.Rows(await store.Api.Call("common_search", null, new JsonObject { ["query"] = query.Text.Trim(), ["types"] = kind, ["limit"] = 200 }))
                     .Where(person => Json.Number(person, "id") != Json.Number(store.User, "id"))
                     .OrderBy(person => Json.Name(person), StringComparer.CurrentCultureIgnoreCase).ToList();
-                if (mine != renders) return;
+                if (ticket != renders) return;
                 // Groups always show a heading, even with no results; other modes only when
                 // something was found.
                 if (mode == "Groups" || people.Count > 0) list.Children.Add(Note(heading));
@@ -107,9 +106,9 @@ public sealed partial class MainWindow
                 {
                     var row = new DockPanel { Margin = new Thickness(0, 7, 0, 7) };
                     Dock(row, new Avatar(person) { Margin = new Thickness(10, 0, 0, 0) });
-                    var start_link = BareButton(new TextBlock { Text = Json.Name(person), Foreground = accent }, () => Start(link(person)));
-                    start_link.Margin = new Thickness(10, 0, 0, 0);
-                    row.Children.Add(start_link);
+                    var open = BareButton(new TextBlock { Text = Json.Name(person), Foreground = accent }, () => Start(link(person)));
+                    open.Margin = new Thickness(10, 0, 0, 0);
+                    row.Children.Add(open);
                     list.Children.Add(row);
                 }
             }

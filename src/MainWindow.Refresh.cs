@@ -15,7 +15,7 @@ namespace ObroZo;
 
 public sealed partial class MainWindow
 {
-    async void Presence(object? sender, EventArgs args) => await SendPresence();
+    async void UpdatePresence(object? sender, EventArgs args) => await SendPresence();
 
     async Task SendPresence(bool? forceVisible = null)
     {

@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
         // Each call takes a new ticket; a result is applied only if no later keystroke has bumped
         // contactSearch, so a slow older search cannot overwrite a newer one.
         var ticket = ++contactSearch;
-        var text = query.Text;
+        var text = peopleQuery.Text;
         try
         {
             // The 250 ms pause debounces typing: only the search still current after the delay
@@ -49,13 +49,13 @@ public sealed partial class MainWindow : Window
         // Checked again after the network call, since a newer search may have started or the page
         // changed while this one was waiting on the server.
         if(ticket != contactSearch || page != "Contacts")return;
-        list.Children.Clear();
+        peopleList.Children.Clear();
         // The signed-in user is removed from the results, so a search matching one's own name
         // shows "Nothing found" rather than oneself.
         users = users.Where(user => Core.Json.Number(user,"id") != Core.Json.Number(store.User,"id")).ToList();
         if(users.Count == 0)
         {
-            list.Children.Add(CenterNote(text.Trim().Length == 0 ? "Search by username to find people." : "Nothing found"));
+            peopleList.Children.Add(CenterNote(text.Trim().Length == 0 ? "Search by username to find people." : "Nothing found"));
             return;
         }
         foreach(var user in users)
@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
                 page = "Chats";
                 ShowWorkspace();
             });
-            list.Children.Add(row);
+            peopleList.Children.Add(row);
         }
     }
 
@@ -179,9 +179,9 @@ public sealed partial class MainWindow : Window
         {
             // Message text is cut to 180 characters plus an ellipsis; a message with no text shows
             // its attachment names instead.
-            var text_ = match.Message.Text.Length > 180 ? match.Message.Text[..180]+"…" : match.Message.Text;
-            if(text_.Length == 0)text_ = string.Join(", ",match.Message.Attachments.Select(file => Core.Json.Name(file)));
-            var line = Text(text_,14,false);
+            var snippet = match.Message.Text.Length > 180 ? match.Message.Text[..180]+"…" : match.Message.Text;
+            if(snippet.Length == 0)snippet = string.Join(", ",match.Message.Attachments.Select(file => Core.Json.Name(file)));
+            var line = Text(snippet,14,false);
             line.Margin = new Thickness(8,8,8,8);
             line.Cursor = Cursors.Hand;
             line.MouseLeftButtonUp += async(_,_) => await Run(async() =>

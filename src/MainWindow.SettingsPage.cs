@@ -187,11 +187,9 @@ public sealed partial class MainWindow : Window
             // on spaces only.
             foreach (string item in emoji.Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
-                // Per-iteration copy keeps the click handler tied to its own emoji.
-                string chosen = item;
                 var button = new Button
                 {
-                    Content = chosen,
+                    Content = item,
                     FontFamily = new FontFamily("Segoe UI Emoji"),
                     FontSize = 26,
                     Width = 48,
@@ -205,10 +203,10 @@ public sealed partial class MainWindow : Window
                     if (store.Selected != conversation || Json.Number(store.User, "id") != account || page != "Chats")
                         return;
                     // Replaces any selected text, then puts the caret after the inserted emoji;
-                    // chosen.Length counts UTF-16 units, which matches caret positions.
+                    // item.Length counts UTF-16 units, which matches caret positions.
                     int position = composer.SelectionStart;
-                    composer.SelectedText = chosen;
-                    composer.CaretIndex = position + chosen.Length;
+                    composer.SelectedText = item;
+                    composer.CaretIndex = position + item.Length;
                     composer.Focus();
                 };
                 wrap.Children.Add(button);
@@ -286,8 +284,7 @@ public sealed partial class MainWindow : Window
         // Below 700 px the page is single-pane: either the menu or the detail, chosen by
         // settingsDetail. An ActualWidth of 0 (not yet laid out) counts as wide.
         bool compact = ActualWidth > 0 && ActualWidth < 700;
-        var settingsRoot = new Grid { Background = panel };
-        var grid = settingsRoot;
+        var grid = new Grid { Background = panel };
         bool showMenu = !compact || !settingsDetail;
         bool showDetail = !compact || settingsDetail;
         if (showMenu)
@@ -304,7 +301,6 @@ public sealed partial class MainWindow : Window
         // renaming one needs both sides changed.
         foreach (string name in new[] { "My account", "Notifications", "Privacy & Security", "Connected devices", "Outgoing queue", "Appearance", "Language", "About RalroTra" })
         {
-            string picked = name;
             var row = new DockPanel();
             row.Children.Add(new TextBlock { Text = T(name), FontSize = 15, Foreground = ink,
                 TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
@@ -322,7 +318,7 @@ public sealed partial class MainWindow : Window
             };
             item.MouseLeftButtonUp += (_, _) =>
             {
-                settingsPage = picked;
+                settingsPage = name;
                 settingsDetail = true;
                 RebuildSettings();
             };
@@ -378,7 +374,7 @@ public sealed partial class MainWindow : Window
                 break;
             case "Outgoing queue":
             {
-                // Note text is passed untranslated here; Note presumably translates it.
+                // Note translates its key.
                 detail.Children.Add(Note("Only local retry records are shown. Forgetting a confirmation does not delete the sent message. Clear its old draft before sending again."));
                 detail.Children.Add(BareButton(new TextBlock { Text = T("Retry pending messages"), Foreground = accent }, async () =>
                 {
@@ -452,7 +448,6 @@ public sealed partial class MainWindow : Window
                 int segmentColumn = 0;
                 foreach ((string value, string name) in new[] { ("system", "System"), ("light", "Light"), ("dark", "Dark") })
                 {
-                    string picked = value;
                     bool selected = preferences.Appearance == value;
                     var item = new Border
                     {
@@ -463,7 +458,7 @@ public sealed partial class MainWindow : Window
                     };
                     var button = BareButton(item, () =>
                     {
-                        preferences.Appearance = picked;
+                        preferences.Appearance = value;
                         preferences.Save();
                         ApplyAppearance();
                         RebuildSettings();
@@ -548,8 +543,8 @@ public sealed partial class MainWindow : Window
             }
         }
         var detailScroll = Scroll(detail);
-        // The zoomed-image overlay is repositioned whenever the detail area resizes.
-        detailScroll.SizeChanged += (_, _) => ShowZoomedImage();
+        // Open photo viewers are refitted whenever the detail area resizes.
+        detailScroll.SizeChanged += (_, _) => FitPhotoViewers();
         if (showDetail)
         {
             Grid.SetColumn(detailScroll, compact ? 0 : 2);
@@ -557,7 +552,7 @@ public sealed partial class MainWindow : Window
         }
         // The devices list is filled only after the page is in place, replacing the "Loading…"
         // placeholder added in the switch.
-        content.Content = settingsRoot;
+        content.Content = grid;
         if (settingsPage == "Connected devices")
             FillDevices(detail);
     }

@@ -21,7 +21,7 @@ public sealed partial class MainWindow
         bool dismissed = false;
         var state = new TextBlock { Text = T("Recording…"), Foreground = ink, FontSize = 15, TextAlignment = TextAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center };
-        var start = BareButton(PlayGlyph(), () => {
+        var start = BareButton(RecordGlyph(), () => {
             recorder.Start(); clock.Start();
             return Task.CompletedTask;
         });
@@ -38,10 +38,9 @@ public sealed partial class MainWindow
             try { if (dismissed) return; await sendVoice(data, () => window.Close()); if (page == "Chats") RenderMessages(); }
             finally { CryptographicOperations.ZeroMemory(data); UpdatePending(); }
         });
-        Button? cancel = null;
         var controls = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             Margin = new Thickness(0, 12, 0, 0) };
-        controls.Children.Add(cancel = BareButton(new TextBlock { Text = T("Cancel"), Foreground = Brushes.IndianRed, Margin = new Thickness(0, 8, 14, 8) }, () => { window.Close(); return Task.CompletedTask; }));
+        controls.Children.Add(BareButton(new TextBlock { Text = T("Cancel"), Foreground = Brushes.IndianRed, Margin = new Thickness(0, 8, 14, 8) }, () => { window.Close(); return Task.CompletedTask; }));
         controls.Children.Add(start);
         controls.Children.Add(send);
         var panel = new StackPanel { Margin = new Thickness(22) };

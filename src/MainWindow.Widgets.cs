@@ -30,9 +30,9 @@ public sealed partial class MainWindow
             Dock(panel, Glyph("monitor", accent, 22), System.Windows.Controls.Dock.Left);
             var text = new StackPanel { Margin = new Thickness(14, 0, 0, 0) };
             text.Children.Add(Text(Json.Name(row), 15, true));
-            var detail2 = Text(Json.Text(row, "status") + " · " + Json.Text(row, "last_seen_at"), 12, false);
-            detail2.Foreground = muted;
-            text.Children.Add(detail2);
+            var stateLine = Text(Json.Text(row, "status") + " · " + Json.Text(row, "last_seen_at"), 12, false);
+            stateLine.Foreground = muted;
+            text.Children.Add(stateLine);
             // Revoke is offered only for other active devices: never the row flagged current or
             // matching this client's own device id.
             if (!Json.Flag(row, "current") && Json.Text(row, "device_uid") != store.Api.DeviceId && Json.Text(row, "status") == "active")

@@ -74,8 +74,8 @@ public sealed partial class MainWindow
 
     // The contacts and search pages.
     int contactSearch, searchTicket;
-    TextBox query = new();
-    Panel list = new StackPanel();
+    TextBox peopleQuery = new();
+    Panel peopleList = new StackPanel();
     Panel searchResults = new StackPanel();
 
     /// <summary>
