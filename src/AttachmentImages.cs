@@ -27,20 +27,20 @@ public sealed class AttachmentImages : IDisposable
     /// <summary>Loads a bounded image for the current connection session.</summary>
     public Task<BitmapSource> Load(JsonObject file)
     {
-        string locator = Json.Text(file, "key");
-        if (locator.Length == 0)
+        string key = Json.Text(file, "key");
+        if (key.Length == 0)
             return Task.FromException<BitmapSource>(new IOException("Attachment encryption key unavailable"));
         // The cache key binds the hashed session token, file id and key, so the same file under
         // another login or key never reuses a decoded bitmap.
-        string identity = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(api.Token))) + ":" +
-            Json.Number(file, "id") + ":" + locator;
-        if (cache.TryGetValue(identity, out var previous))
+        string cacheKey = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(api.Token))) + ":" +
+            Json.Number(file, "id") + ":" + key;
+        if (cache.TryGetValue(cacheKey, out var previous))
         {
             // Faulted or cancelled loads are dropped and retried; only running or successful tasks
             // are shared.
             if (!previous.IsFaulted && !previous.IsCanceled)
                 return previous;
-            cache.Remove(identity);
+            cache.Remove(cacheKey);
         }
         // Past 24 entries one finished task is evicted; pending ones are kept, so the count can
         // exceed 24 while all are in flight.
@@ -51,7 +51,7 @@ public sealed class AttachmentImages : IDisposable
                 cache.Remove(stale.Key);
         }
         // The clone keeps later edits to the caller's JSON from reaching the queued download.
-        return cache[identity] = Decode((JsonObject)file.DeepClone(), locator, session.Token);
+        return cache[cacheKey] = Decode((JsonObject)file.DeepClone(), key, session.Token);
     }
 
     private async Task<BitmapSource> Decode(JsonObject file, string key, CancellationToken cancellation)

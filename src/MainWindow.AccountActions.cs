@@ -5,7 +5,7 @@ namespace ObroZo;
 
 public sealed partial class MainWindow
 {
-    StackPanel AccountActions(string name, string image, string value, System.Windows.Media.Brush tone)
+    StackPanel AccountActions(string name, string image, string username, System.Windows.Media.Brush tone)
     {
         var panel = new StackPanel();
         panel.Children.Add(AccountProfile(name, image, store.Settings));
@@ -16,8 +16,8 @@ public sealed partial class MainWindow
         // sign-in opens on Chats.
         logout.Click += (_, _) => { page = "Chats"; _ = store.Logout(); ShowLogin(); };
         panel.Children.Add(logout);
-        // An empty value shows the app name instead of a handle.
-        panel.Children.Add(new TextBlock { Text = value.Length == 0 ? "ObroZo" : "@" + value, FontSize = 12, Foreground = tone });
+        // An empty username shows the app name instead of a handle.
+        panel.Children.Add(new TextBlock { Text = username.Length == 0 ? "ObroZo" : "@" + username, FontSize = 12, Foreground = tone });
         return panel;
     }
 }

@@ -14,7 +14,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows.Media;
-using SysMedia=System.Windows.Media;
 using System.Diagnostics.CodeAnalysis;
 using ObroZo.Core;
 
@@ -133,7 +132,7 @@ panel.Children.Add(done);
 window.Show();
 }
 async Task PickConversationAvatar(){
-var dialog=new Microsoft.Win32.OpenFileDialog{Filter="Images|*.jpg;*.jpeg;*.png;*.gif",Multiselect=false};
+var dialog=new Microsoft.Win32.OpenFileDialog{Filter=Avatars.Filter,Multiselect=false};
 if(dialog.ShowDialog(this)!=true)return;
 await Run(async()=>{
 await store.UpdateConversationAvatar(dialog.FileName);
@@ -168,8 +167,8 @@ var bytes=await store.Download(file);
 try{ShowPhoto(Json.Name(file),AttachmentImages.Freeze(bytes,1600));}
 finally{CryptographicOperations.ZeroMemory(bytes);}
 }
-void ShowPhoto(string title,SysMedia.ImageSource image) {
-var img=new Image{Source=image,Stretch=SysMedia.Stretch.Uniform};
+void ShowPhoto(string title,ImageSource image) {
+var img=new Image{Source=image,Stretch=Stretch.Uniform};
 var window=new Window{Owner=this,Title=title,Width=960,Height=720,MinWidth=360,MinHeight=280,Content=new ScrollViewer{Content=img,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,VerticalScrollBarVisibility=ScrollBarVisibility.Auto},Background=ColorBrush("#111111"),WindowStartupLocation=WindowStartupLocation.CenterOwner};
 window.Show();
 }
@@ -193,7 +192,7 @@ voicePlayer.Source=new Uri(path);voicePlayer.Play();
 void VoiceFailed(object? sender,ExceptionRoutedEventArgs args)=>SetStatus(args.ErrorException?.Message??T("Preview unavailable"));
 void ShowLocation(){OpenLocationPicker();}
 void ShowRecorder(){
-var capture=store.CaptureVoiceSender();
+var sendVoice=store.CaptureVoiceSender();
 var recorder=new VoiceRecorder();
 var panel=new StackPanel{Margin=new Thickness(24)};
 var state=Text(T("Record up to 60 seconds. Audio is encrypted before upload."),14);
@@ -202,7 +201,7 @@ var window=Dialog("Voice message",panel,500,320);
 var dismissed=false;
 var clock=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(200)};
 // The timer shows whole elapsed seconds, so 65.7 seconds reads 01:05.
-clock.Tick+=(_,_)=>state.Text=$"{TimeSpan.FromSeconds(Math.Floor(recorder.Result().Seconds)):mm\\:ss}";
+clock.Tick+=(_,_)=>state.Text=$"{TimeSpan.FromSeconds(Math.Floor(recorder.Seconds)):mm\\:ss}";
 var start=Button("Record",async()=>{recorder.Start();state.Text=T("Recording... Stop to send.");clock.Start();},false);
 // The button is disabled on click, so a second press cannot start the recorder twice.
 start.Click+=(_,_)=>start.IsEnabled=false;
@@ -213,7 +212,7 @@ if(dismissed)return;
 dismissed=true;
 window.Close();
 try{
-await recorder.SendTo(capture);
+await recorder.SendTo(sendVoice);
 }catch(InvalidOperationException ex){dismissed=false;state.Text=ex.Message;start.IsEnabled=true;return;}
 catch(Exception ex){
 SetStatus(ex.Message);
@@ -228,12 +227,12 @@ static bool IsVoice(JsonObject file)=>Json.Name(file).ToLowerInvariant().Contain
 || new[]{".m4a",".wav",".mp3",".ogg"}.Contains(Path.GetExtension(Json.Name(file).ToLowerInvariant()));
 Border VoiceBubble(JsonObject file){
 var content=new StackPanel{Orientation=Orientation.Horizontal,Width=220,Height=44};
-var play=new Border{Width=36,Height=36,CornerRadius=new CornerRadius(18),Background=new SolidColorBrush(SysMedia.Color.FromRgb(224,239,255)),
-Child=new TextBlock{Text="▶",Foreground=new SolidColorBrush(SysMedia.Color.FromRgb(46,115,250)),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,FontSize=14}};
+var play=new Border{Width=36,Height=36,CornerRadius=new CornerRadius(18),Background=new SolidColorBrush(Color.FromRgb(224,239,255)),
+Child=new TextBlock{Text="▶",Foreground=new SolidColorBrush(Color.FromRgb(46,115,250)),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,FontSize=14}};
 content.Children.Add(play);
 var wave=new StackPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(8,0,0,0)};
 foreach(var bar in new[]{10,16,22,14,26,18,12,24,16,20,11,23})
-wave.Children.Add(new Border{Width=3,Height=bar,Margin=new Thickness(1.5,0,1.5,0),CornerRadius=new CornerRadius(1.5),Background=new SolidColorBrush(SysMedia.Color.FromRgb(115,133,153)),VerticalAlignment=VerticalAlignment.Center});
+wave.Children.Add(new Border{Width=3,Height=bar,Margin=new Thickness(1.5,0,1.5,0),CornerRadius=new CornerRadius(1.5),Background=new SolidColorBrush(Color.FromRgb(115,133,153)),VerticalAlignment=VerticalAlignment.Center});
 content.Children.Add(wave);
 var bubble=new Border{Child=content,Cursor=Cursors.Hand,Margin=new Thickness(0,4,0,4)};
 bubble.MouseLeftButtonUp+=async(_,_)=>{try{await PlayAudio(file);}catch(Exception ex){SetStatus(ex.Message);}};
@@ -252,13 +251,13 @@ grid.Children.Clear();
 // At most 96 emoji are shown per page.
 foreach(var value in values.Take(96)){
 if(generation!=pageGeneration)break;
-var before=SystemParameters.SmallIconWidth;
+var iconWidth=SystemParameters.SmallIconWidth;
 var picture=EmojiPicture(char.ConvertToUtf32(value,0).ToString("X"));
 if(generation!=pageGeneration)break;
 // Emoji without a bundled picture are skipped, not shown as blank cells.
 if(picture is null)continue;
 // Cells are at least the system small-icon size and never zero, even if a picture reports no size.
-var cell=new Border{Width=Math.Max(Math.Max(before,picture.Width),1),Height=Math.Max(Math.Max(SystemParameters.SmallIconHeight,picture.Height),1),Margin=new Thickness(2),Cursor=Cursors.Hand,Child=new Image{Source=picture,Width=Math.Max(before,picture.Width),Height=Math.Max(SystemParameters.SmallIconHeight,picture.Height),Stretch=SysMedia.Stretch.Uniform},
+var cell=new Border{Width=Math.Max(Math.Max(iconWidth,picture.Width),1),Height=Math.Max(Math.Max(SystemParameters.SmallIconHeight,picture.Height),1),Margin=new Thickness(2),Cursor=Cursors.Hand,Child=new Image{Source=picture,Width=Math.Max(iconWidth,picture.Width),Height=Math.Max(SystemParameters.SmallIconHeight,picture.Height),Stretch=Stretch.Uniform},
 ToolTip=value};
 cell.MouseLeftButtonUp+=(_,_)=>{CopyText(value);};
 grid.Children.Add(cell);

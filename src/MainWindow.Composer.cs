@@ -11,7 +11,6 @@ using ObroZo.Core;
 using ObroZo.Media;
 using Button = System.Windows.Controls.Button;
 using MessageBox = System.Windows.MessageBox;
-using WebBrowser = Microsoft.Web.WebView2.Wpf.WebView2;
 using WebMessageReceivedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
 
 namespace ObroZo;
@@ -27,11 +26,10 @@ public sealed partial class MainWindow
         var stack = new StackPanel();
         stack.MouseRightButtonUp += (sender, args) => OpenContextMenu(bubble, args);
         bubble.ContextMenu = MessageMenu(message);
-        var plainText = message.Text;
         // A bubble counts as sticker-only when it has no text and every file is an image with no
         // extracted text. Such a bubble is drawn without a background or border and capped at 168
         // px.
-        bool stickerOnly = string.IsNullOrWhiteSpace(plainText);
+        bool stickerOnly = string.IsNullOrWhiteSpace(message.Text);
         foreach (JsonNode? file in Json.Array(message.Data, "files"))
         {
             stickerOnly &= Json.String(file, "mime_type").StartsWith("image/", StringComparison.OrdinalIgnoreCase) && ObroZo.Media.MessageText.Extract(message.Data, file).Length == 0;

@@ -10,7 +10,6 @@ using ObroZo.Core;
 using ObroZo.Media;
 using Button = System.Windows.Controls.Button;
 using MessageBox = System.Windows.MessageBox;
-using WebBrowser = Microsoft.Web.WebView2.Wpf.WebView2;
 using WebMessageReceivedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
 
 namespace ObroZo;

@@ -9,7 +9,6 @@ using Button = System.Windows.Controls.Button;
 using MessageBox = System.Windows.MessageBox;
 using Slider = System.Windows.Controls.Slider;
 using TextBox = System.Windows.Controls.TextBox;
-using WebBrowser = Microsoft.Web.WebView2.Wpf.WebView2;
 using WebMessageReceivedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
 
 namespace ObroZo;

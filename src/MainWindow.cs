@@ -57,9 +57,9 @@ public sealed partial class MainWindow : Window
             int off = 0; DwmSetWindowAttribute(handle, 20, ref off, sizeof(int));
             // 35 sets the caption color. DWM reads a COLORREF laid out as 0x00BBGGRR, so equal
             // bytes give a neutral grey (F2 in each channel).
-            int caption = unchecked((int)0x00F2F2F2); DwmSetWindowAttribute(handle, 35, ref caption, sizeof(int));
+            int caption = 0x00F2F2F2; DwmSetWindowAttribute(handle, 35, ref caption, sizeof(int));
             // 36 sets the title text color, using the same 0x00BBGGRR layout as the caption color.
-            int titleText = unchecked((int)0x00111111); DwmSetWindowAttribute(handle, 36, ref titleText, sizeof(int));
+            int titleText = 0x00111111; DwmSetWindowAttribute(handle, 36, ref titleText, sizeof(int));
         }
         catch (DllNotFoundException) { }
     }

@@ -31,7 +31,7 @@ static void Run(string[] args,bool diagnostic){bool wine=StartupCompatibility.Is
     if(!diagnostic&&Directory.Exists(playback))foreach(string file in Directory.EnumerateFiles(playback))if(Guid.TryParseExact(Path.GetFileNameWithoutExtension(file),"N",out _))try{File.Delete(file);}catch(IOException){}catch(UnauthorizedAccessException){}
     // An unhandled UI exception is logged, marked handled so WPF does not crash, and then the app
     // shuts down with code 1 instead of running on in an unknown state.
-    var app=new System.Windows.Application{ShutdownMode=ShutdownMode.OnMainWindowClose}; app.DispatcherUnhandledException+=(_,error)=>{StartupLog.Write("dispatcher-failed",error.Exception); error.Handled=true; if(!diagnostic)System.Windows.MessageBox.Show("Unexpected application error: "+error.Exception.GetType().Name+"\nDiagnostics: "+StartupLog.FilePath,"ObroZo",MessageBoxButton.OK,MessageBoxImage.Error); app.Shutdown(1);};
+    var app=new System.Windows.Application{ShutdownMode=ShutdownMode.OnMainWindowClose}; app.DispatcherUnhandledException+=(_,unhandled)=>{StartupLog.Write("dispatcher-failed",unhandled.Exception); unhandled.Handled=true; if(!diagnostic)System.Windows.MessageBox.Show("Unexpected application error: "+unhandled.Exception.GetType().Name+"\nDiagnostics: "+StartupLog.FilePath,"ObroZo",MessageBoxButton.OK,MessageBoxImage.Error); app.Shutdown(1);};
     var window=new MainWindow(diagnostic); window.SourceInitialized+=(_,_)=>StartupLog.Write("window-source-initialized");
     // ContentRendered can fire more than once, and the flag limits the log entry to the first
     // render.

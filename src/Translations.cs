@@ -40,12 +40,12 @@ public static class Translations
                 stream is null ? null : JsonSerializer.Deserialize<
                     Dictionary<string, Dictionary<string, string>>>(stream);
             if (parsed is null) continue;
-            foreach ((string key, Dictionary<string, string> values) in parsed)
+            foreach ((string language, Dictionary<string, string> values) in parsed)
             {
-                if (!result.TryGetValue(key, out Dictionary<string, string>? target))
-                    result[key] = target = new Dictionary<string, string>();
-                foreach ((string language, string value) in values)
-                    target[language] = value;
+                if (!result.TryGetValue(language, out Dictionary<string, string>? target))
+                    result[language] = target = new Dictionary<string, string>();
+                foreach ((string key, string value) in values)
+                    target[key] = value;
             }
         }
         return result;

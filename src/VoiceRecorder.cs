@@ -9,7 +9,6 @@ public sealed partial class VoiceRecorder
     /// The number of audio input devices; 0 means there is no microphone.
     /// </summary>
     public static int Devices() => (int)waveInGetNumDevs();
-    public VoiceRecorder Result() => this;
     /// <summary>
     /// Encodes the recording and hands it to the sender; the audio is zeroed afterwards either way.
     /// </summary>

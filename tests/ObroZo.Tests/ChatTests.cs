@@ -5,7 +5,7 @@ using Xunit;
 namespace ObroZo.Tests;
 
 /// <summary>
-/// The chat page's location jobs (send and draft), through Store over the server
+/// The chat page's location sharing (send and draft), through Store over the server
 /// stand-in.
 /// </summary>
 public sealed class ChatTests

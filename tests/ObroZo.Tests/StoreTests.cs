@@ -7,8 +7,8 @@ using Xunit;
 namespace ObroZo.Tests;
 
 /// <summary>
-/// The core's jobs, through Store as the program joins it (an Api over the server stand-in, then
-/// Login), with several accounts on one server.
+/// What the core does, through Store as the program wires it up (an Api over the server stand-in,
+/// then Login), with several accounts on one server.
 /// </summary>
 public sealed class StoreTests
 {
