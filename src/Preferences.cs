@@ -1,16 +1,6 @@
 using System.Globalization;
 using System.IO;
-using System.Media;
-using System.Net.Http;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using System.Windows.Threading;
-using WinForms = System.Windows.Forms;
 using ObroZo.Core;
 
 namespace ObroZo;

@@ -1,7 +1,5 @@
 using System.IO;
-using System.Windows;
 using System.Security.Cryptography;
-using ObroZo.Core;
 using NAudio.Wave;
 namespace ObroZo;
 /// <summary>
